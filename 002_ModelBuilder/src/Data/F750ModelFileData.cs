@@ -7,7 +7,7 @@ using System.Text;
 using System.Windows.Forms;
 using System.Xml.Serialization;
 using ModelBuilder.DeviceView;
-using ModelBuilder.Utils.SearchSpectra;
+using static ModelBuilder.Utils.SearchSpectra;
 using Statistics;
 using DeviceDataLibrary;
 
@@ -512,11 +512,11 @@ namespace ModelBuilder.Data
                         }
 
                         //To support future types, will need to add here for color imports
-                        if (aType == DeviceDataLibrary.ExportDataUtils.ExportType.FirstDerivative)
+                        if (aType == DeviceDataLibrary.ExportDataUtils.ExportType.FirstDerivativeAbsorbanceSpectra)
                             aTSRow.Spectra = aTSRow.FirstDerivativeSpectra;
-                        else if (aType == DeviceDataLibrary.ExportDataUtils.ExportType.SecondDerivative)
+                        else if (aType == DeviceDataLibrary.ExportDataUtils.ExportType.SecondDerivativeAbsorbanceSpectra)
                             aTSRow.Spectra = aTSRow.SecondDerivativeSpectra;
-                        else if (aType == DeviceDataLibrary.ExportDataUtils.ExportType.Absorbance)
+                        else if (aType == DeviceDataLibrary.ExportDataUtils.ExportType.AbsorbanceSpectra)
                             aTSRow.Spectra = aTSRow.AbsorbanceSpectra;
                         TrainingSetRows.Add(aTSRow);
 

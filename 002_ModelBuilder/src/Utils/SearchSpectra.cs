@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using CenterSpace.NMath.Core;
-using CenterSpace.NMath.Analysis;
 using System.Windows;
 using ModelBuilder.Data;
 
