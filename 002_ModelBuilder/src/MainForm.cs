@@ -2750,12 +2750,13 @@ namespace ModelBuilder
                     lbl.MouseUp += new MouseEventHandler(this.newLabel_MouseUp);
                 }
 
-                if (fontSize == (int)DeviceView.FontType.Large)
+                // The plugin codes sizes as Small = 1, Medium = 2, Large = 3, one above FontType.
+                if (fontSize == (int)DeviceView.FontType.Large + 1)
                 {
                     // Large labels are shifted 15 px to the left.
                     lbl.Font = largeFont; location.X -= 15;
                 }
-                else if (fontSize == (int)DeviceView.FontType.Medium)
+                else if (fontSize == (int)DeviceView.FontType.Medium + 1)
                 {
                     lbl.Font = mediumFont;
                 }
