@@ -3681,8 +3681,8 @@ namespace ModelBuilder
             oFileWriter.Write((byte)modelNameBytes.Length);
             oFileWriter.Write(modelNameBytes);
 
-            // Flag byte: 0 when no build results exist, 1 otherwise; the per-column section below
-            // still dereferences results either way.
+            // Flag byte: 0 when no build results exist, 1 otherwise; only built models get the
+            // per-column section below.
             if (results == null)
                 oFileWriter.Write((byte)0);
             else
@@ -3690,7 +3690,7 @@ namespace ModelBuilder
 
             oFileWriter.Write(columnCount);
 
-            for (int q = 0; q < aModel.KnownValueColumns.Count; q++)
+            for (int q = 0; results != null && q < aModel.KnownValueColumns.Count; q++)
             {
                 var refName = aModel.KnownValueColumns[q].Title;
                 var refNameBytes = Encoding.UTF8.GetBytes(refName);
@@ -4103,8 +4103,8 @@ namespace ModelBuilder
         private void saveModelDialog_FileOk(object sender, System.ComponentModel.CancelEventArgs e)
         {
             // Despite the name this is the allowed set; the full path is checked, so a folder name
-            // with a space-free symbol or accent is also refused.
-            string blackList = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789_- :\\.";
+            // with a space-free symbol or accent is also refused. Both path separators are allowed.
+            string blackList = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789_- :\\./";
             bool ok = true;
             for (int i = 0; i < this.saveModelDialog.FileName.Length; i++)
             {

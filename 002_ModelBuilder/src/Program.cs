@@ -1,6 +1,9 @@
 using System;
 using System.Deployment.Application;
+using System.Runtime.CompilerServices;
 using System.Windows.Forms;
+
+[assembly: InternalsVisibleTo("Tests")]
 
 namespace ModelBuilder
 {

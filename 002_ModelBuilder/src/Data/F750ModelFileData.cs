@@ -488,7 +488,7 @@ namespace ModelBuilder.Data
                             aTemp = "Min Temp";
 
                         aTSRow.Name = aTemp;
-                        aTSRow.SpecimenNumber = lMeasurement.TrainingSetSpecimenNumber;
+                        aTSRow.SpecimenNumber = specimenNumberToStartFrom + lMeasurement.TrainingSetSpecimenNumber;
                     }
 
                     if (!aExcludeEmptyRows || !IsTrainingSetSpectraEmptyV2(lMeasurement.CreatedDateTime))
@@ -551,8 +551,8 @@ namespace ModelBuilder.Data
                     KnownValueColumns.Add(new KnownValueColumn(this, headers[i]));
                 }
             }
-            //Check to see if there are enough columns setup for the number of data columns, if there's a mismatch add one.
-            while (KnownValueColumns.Count() != fileLines[0].Split(',').Length - 1)
+            //Check to see if there are enough columns setup for the number of data columns, if there are too few add one.
+            while (KnownValueColumns.Count() < fileLines[0].Split(',').Length - 1)
             {
                 KnownValueColumns.Add(new KnownValueColumn(this, "Reference Value #" + (KnownValueColumns.Count() + 1)));
             }

@@ -22,7 +22,6 @@ namespace ModelBuilder.DeviceView
             return objAlphaNumericPattern.IsMatch(strToCheck);
         }
         [System.ComponentModel.Description("The name of this screen element.")]
-        [XmlIgnore()]
         [Category("")]	
         public string Name
         {
