@@ -3939,10 +3939,10 @@ namespace ModelBuilder
             // Replaced again below and set to -1 so that ExportV3 falls back to the IsBest result
             // for each column.
             userSelectedPCs = new int[this.currentModel.KnownValueColumns.Count()];
-            // ClearAllSelections is a non-public ToolStrip method reached by reflection; if it is
-            // renamed, GetMethod returns null and Invoke throws.
+            // ClearAllSelections is a non-public ToolStrip method reached by reflection; Mono's
+            // ToolStrip has none, and there nothing is cleared.
             MethodInfo clearMethod1 = typeof(ToolStrip).GetMethod("ClearAllSelections", BindingFlags.Instance | BindingFlags.NonPublic);
-            clearMethod1.Invoke(mnuToolbar, null);
+            clearMethod1?.Invoke(mnuToolbar, null);
 
             this.cboAnalysisReferenceValues.Items.Clear();
             for (int k = 0; k < this.currentModel.KnownValueColumns.Count(); k++)
