@@ -164,7 +164,7 @@ namespace Tests
             File.WriteAllLines(values, new[] { "Specimen #,Dry Matter,TSS" }.Concat(Enumerable.Range(1, aReferenceRows).Select(s => s + "," + (s + 1) + "," + (4.6 + s * 0.6))));
             ModelDataTests.Import(form, () =>
             {
-                form.currentModel.ImportTrainingSetV2(ExportDataUtils.ExportType.SecondDerivativeAbsorbanceSpectra, false, new[] { ModelDataTests.TrainingSet(Path.Combine(folder, "set.f750ts"), aSpecimens) }, true, false, 2, 0);
+                form.currentModel.ImportTrainingSetV2(ExportDataUtils.ExportType.SecondDerivativeAbsorbanceSpectra, false, new[] { ModelDataTests.TrainingSet(Path.Combine(folder, "set.f750ts"), aSpecimens, 0.0001f) }, true, false, 2, 0);
                 form.currentModel.ImportReferenceValues(values, true, true);
             });
             return form;

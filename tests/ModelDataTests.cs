@@ -18,7 +18,7 @@ namespace Tests
 
         /// <summary>
         /// Three records a specimen; specimen s has absorbance rising with s, so the reference value
-        /// s + 1 is linear in the spectra.
+        /// s + 1 is linear in the spectra; aNoise adds measurement noise.
         /// </summary>
         /// <summary>
         /// Imports into the model and shows it in the grids with the form disabled, as the import
@@ -32,12 +32,12 @@ namespace Tests
             aForm.Enabled = true;
         }
 
-        public static string TrainingSet(string aPath, int aSpecimens)
+        public static string TrainingSet(string aPath, int aSpecimens, float aNoise = 0)
         {
             return MeasurementFile.WriteTrainingSet(aPath, aSpecimens, i => new MeasurementFile
             {
                 ModelName = "Training Set",
-                Absorbance = k => 0.5f + 0.01f * k * (1 + i / 3) + 0.001f * (i % 3) * (k % 7)
+                Absorbance = k => 0.5f + 0.01f * k * (1 + i / 3) + 0.001f * (i % 3) * (k % 7) + aNoise * (float)new Random(i * 1000 + k).NextDouble()
             });
         }
 

@@ -153,14 +153,14 @@ namespace ModelBuilder
             tpTrainingSet.Controls.Add(gridTrainingSet);
 
             // Reference values page.
-            gridReferenceValues = new CustomDataGridView { Name = "gridReferenceValues", Dock = DockStyle.Left, Width = 500 };
+            gridReferenceValues = new CustomDataGridView { Name = "gridReferenceValues", Dock = DockStyle.Fill };
             gridReferenceValues.ColumnHeaderMouseDoubleClick += gridReferenceValues_ColumnHeaderMouseDoubleClick;
             gridReferenceValues.KeyDown += gridReferenceValues_KeyDown;
             tpReferenceValues = new TabPage("Reference Values");
             tpReferenceValues.Controls.Add(gridReferenceValues);
 
             // Model spectra page, with the wavelength hunt panel below the grid.
-            gridModelSpectra = new CustomDataGridView { Name = "gridModelSpectra", Dock = DockStyle.Left, Width = 500 };
+            gridModelSpectra = new CustomDataGridView { Name = "gridModelSpectra", Dock = DockStyle.Fill };
             label3 = new Label { Text = "Reference Value:", AutoSize = true, Location = new Point(8, 12) };
             cboHuntingReferenceValues = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(130, 8), Width = 200 };
             cboHuntingReferenceValues.SelectedIndexChanged += cboHuntingReferenceValues_SelectedIndexChanged;
@@ -280,7 +280,7 @@ namespace ModelBuilder
             tpModelAnalysis.Controls.AddRange(new Control[] { chartRMSE, chartModelLinearity, chartPredictionError, chartExplainedVariance,
                 chartRegressionCoefficients, chartRPD, chartScores, chartWavelengthInfluence, panel1 });
 
-            tcModel = new TabControl { Dock = DockStyle.Fill };
+            tcModel = new ModelTabControl { Dock = DockStyle.Fill };
             tcModel.TabPages.AddRange(new[] { tpTrainingSet, tpReferenceValues, tpModelSpectra, tpDeviceView, tpBuild, tpSearch, tpModelAnalysis });
             tcModel.SelectedIndexChanged += tcModel_SelectedIndexChanged;
             pnlTabPanel = new Panel { Dock = DockStyle.Left, Width = 700 };

@@ -170,9 +170,9 @@ namespace System.Windows.Forms.DataVisualization.Charting
 
         internal SeriesCollection(Chart chart) { this.chart = chart; }
 
-        protected override void InsertItem(int index, Series item) { base.InsertItem(index, item); chart.Invalidate(); }
+        protected override void InsertItem(int index, Series item) { base.InsertItem(index, item); chart.Changed(); }
 
-        protected override void ClearItems() { base.ClearItems(); chart.Invalidate(); }
+        protected override void ClearItems() { base.ClearItems(); chart.Changed(); }
     }
 
     public class Chart : Control
@@ -192,6 +192,13 @@ namespace System.Windows.Forms.DataVisualization.Charting
         public SeriesCollection Series { get; private set; }
         public Collection<Title> Titles { get; } = new Collection<Title>();
         public Collection<object> Annotations { get; } = new Collection<object>();
+
+        /// <summary>Points drawn before a change of series cannot be hit until the next paint.</summary>
+        internal void Changed()
+        {
+            hitAreas.Clear();
+            Invalidate();
+        }
 
         public HitTestResult HitTest(int x, int y) { return HitTest(x, y, ChartElementType.DataPoint); }
 

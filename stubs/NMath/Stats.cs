@@ -76,20 +76,28 @@ namespace CenterSpace.NMath.Stats
 
             double[,] w = new double[p, components], loadings = new double[p, components];
             double[] q = new double[components];
+            double firstNorm = 0;
+            bool good = true;
             for (int a = 0; a < components; a++)
             {
                 double[] wa = new double[p];
                 for (int j = 0; j < p; j++)
                     for (int i = 0; i < n; i++) wa[j] += e[i, j] * f[i];
                 double norm = Math.Sqrt(wa.Sum(v => v * v));
-                if (norm == 0 || double.IsNaN(norm))
-                    return false;
+                if (a == 0)
+                    firstNorm = norm;
                 double[] t = new double[n];
                 for (int i = 0; i < n; i++)
                     for (int j = 0; j < p; j++) t[i] += e[i, j] * wa[j] / norm;
                 double tt = t.Sum(v => v * v);
-                if (tt == 0)
-                    return false;
+                // A weight vector that is zero next to the first one means y is used up: the fit
+                // fails, and the regression vector keeps the components found so far.
+                if (norm <= 1e-12 * firstNorm || double.IsNaN(norm) || tt == 0)
+                {
+                    good = false;
+                    components = a;
+                    break;
+                }
                 q[a] = Enumerable.Range(0, n).Sum(i => f[i] * t[i]) / tt;
                 for (int j = 0; j < p; j++)
                 {
@@ -115,7 +123,7 @@ namespace CenterSpace.NMath.Stats
             }
             for (int j = 0; j < p; j++)
                 RegressionVector[j] = Enumerable.Range(0, components).Sum(a => w[j, a] * c[a]);
-            return !Enumerable.Range(0, p).Any(j => double.IsNaN(RegressionVector[j]) || double.IsInfinity(RegressionVector[j]));
+            return good && !Enumerable.Range(0, p).Any(j => double.IsNaN(RegressionVector[j]) || double.IsInfinity(RegressionVector[j]));
         }
 
         internal double Predict(DoubleMatrix x, int row)
