@@ -17,6 +17,9 @@ namespace Tests
         {
             // The model template is read from the working folder, as the start command runs there.
             Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            // Each form listens to the static progress events; only the newest one is wanted.
+            ModelBuilder.Utils.NIPALSUtils.ProgressChanged = null;
+            ModelBuilder.Utils.SearchSpectra.ProgressChanged = null;
             Program.MainForm = new MainForm();
             Program.MainForm.Show();
             Program.MainForm.LoadBlankModel();
