@@ -231,6 +231,7 @@ namespace Tests
             App.Call(form, "mnuTransformSpectra_Click", App.Get<ToolStripMenuItem>(form, "mnuTransform1DA"), null);
             form.currentModel.ScreenElements.Add(new StaticTextLabel { Name = "Greeting", Text = "Hello", Location = new Point(5, 100) });
             form.currentModel.ScreenElements.Add(new ScreenRule { Name = "HideModel", Action = ScreenRule.ScreenRuleActionType.HideScreenElement });
+            form.currentModel.ScreenElements.Add(new RatioIndexLabel { Name = "Ratio", Formula = "A[700] / A[900]" });
             string path = Path.Combine(folder, "model.modelBuilder");
 
             Assert.Empty(App.Answering(() => Assert.True((bool)App.Call(form, "SaveModel", path))));
@@ -251,6 +252,7 @@ namespace Tests
             Assert.IsType<ScreenRule.HideScreenElementAction>(model.ScreenRules.Single().ActionDetails);
             Assert.Equal("HideModel", model.ScreenRules.Single().Name);
             Assert.Contains(model.ScreenElements, e => e.Name == "PredictionValueVariable");
+            Assert.Equal("A[700] / A[900]", model.ScreenElements.OfType<RatioIndexLabel>().Single(e => e.Name == "Ratio").Formula);
             Assert.Equal("Simulated Device State", model.SimulatedEnvironment.Name);
         }
 

@@ -4128,12 +4128,13 @@ namespace ModelBuilder
             //make new list for ScreenElements
             currentModel.ScreenElements.Clear();
             // ScreenElements is rebuilt in a fixed order: rules, the simulated environment, static
-            // labels, variable labels, then macros; the list box index maps straight into this
-            // list.
+            // labels, variable labels, ratio indices, then macros; the list box index maps straight
+            // into this list.
             currentModel.ScreenElements.AddRange(currentModel.ScreenRules);
             currentModel.ScreenElements.Add(currentModel.SimulatedEnvironment);
             currentModel.ScreenElements.AddRange(currentModel.StaticTextLabels);
             currentModel.ScreenElements.AddRange(currentModel.ProgramVariableLabels);
+            currentModel.ScreenElements.AddRange(currentModel.RatioIndices);
             currentModel.ScreenElements.AddRange(currentModel.Macros);
             // A model with no variable labels gets the default screen.
             if (currentModel.ProgramVariableLabels.Count() == 0)
@@ -4242,7 +4243,12 @@ namespace ModelBuilder
         {
             try
             {
-                System.Diagnostics.Process.Start(System.Windows.Forms.Application.StartupPath + "\\ReleaseNotes.txt");
+                string releaseNotes = Path.Combine(System.Windows.Forms.Application.StartupPath, "ReleaseNotes.txt");
+                // Mono's shell execute runs only programs, so on Linux the file goes to xdg-open.
+                if (Environment.OSVersion.Platform == PlatformID.Unix)
+                    System.Diagnostics.Process.Start("xdg-open", "\"" + releaseNotes + "\"");
+                else
+                    System.Diagnostics.Process.Start(releaseNotes);
             }
             catch (Exception)
             {

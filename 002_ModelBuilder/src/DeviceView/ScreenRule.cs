@@ -69,6 +69,7 @@ namespace ModelBuilder.DeviceView
         [Category("Rule")]
         [Description("What happens when the condition is met.")]
         [TypeConverter(typeof(EnumTypeConverter))]
+        [RefreshProperties(RefreshProperties.All)]
         public ScreenRuleActionType Action
         {
             get { return mAction; }
