@@ -182,23 +182,31 @@ namespace Tests
             Assert.Equal(4, App.Get<TabControl>(form, "tcModel").TabCount);
         }
 
-        [Fact]
-        public void Build_ShowsTheAnalysisOfEveryReferenceValueAndExportsTheDeviceModel()
+        /// <summary>
+        /// Builds from the Build menu and waits for the worker to show the analysis page.
+        /// </summary>
+        private static List<string> Build(MainForm aForm)
         {
-            MainForm form = FormWithTrainingSet(5, 5);
-            TabControl tabs = App.Get<TabControl>(form, "tcModel");
-            TabPage analysis = App.Get<TabPage>(form, "tpModelAnalysis");
-
+            TabControl tabs = App.Get<TabControl>(aForm, "tcModel");
+            TabPage analysis = App.Get<TabPage>(aForm, "tpModelAnalysis");
             List<string> messages = App.Answering(() =>
             {
-                App.Call(form, "mnuBuild_Click", null, null);
+                App.Call(aForm, "mnuBuild_Click", null, null);
                 DateTime end = DateTime.Now.AddSeconds(60);
                 while (tabs.SelectedTab != analysis && DateTime.Now < end)
                     Application.DoEvents();
             });
-
-            Assert.Empty(messages);
             Assert.Same(analysis, tabs.SelectedTab);
+            return messages;
+        }
+
+        [Fact]
+        public void Build_ShowsTheAnalysisOfEveryReferenceValueAndExportsTheDeviceModel()
+        {
+            MainForm form = FormWithTrainingSet(5, 5);
+            TabPage analysis = App.Get<TabPage>(form, "tpModelAnalysis");
+
+            Assert.Empty(Build(form));
             ComboBox graphs = App.Get<ComboBox>(form, "cboAnalysisGraph");
             ComboBox referenceValues = App.Get<ComboBox>(form, "cboAnalysisReferenceValues");
             Assert.Equal(new[] { "Dry Matter", "TSS" }, referenceValues.Items.Cast<string>());
@@ -244,6 +252,20 @@ namespace Tests
                 reader.ReadSingle();
                 reader.ReadSingle();
                 Assert.Equal((float)results[0][2].RegressionCoefficients[0], reader.ReadSingle());
+            }
+        }
+
+        [Fact]
+        public void Build_CrossValidationPressIsTheMeanSquaredErrorOfTheHeldOutPredictions()
+        {
+            MainForm form = FormWithTrainingSet(5, 5);
+            Assert.Empty(Build(form));
+
+            foreach (NIPALSUtils.NIPALSResults result in App.Get<NIPALSUtils.NIPALSResults[][]>(form, "results").SelectMany(r => r).Where(r => r.IsGood))
+            {
+                double meanSquaredError = result.ReferenceValues.Select((reference, i) => Math.Pow(reference - result.CVPredictedValues[i], 2)).Average();
+                // The predictions are kept as floats, so the two agree to within their rounding.
+                Assert.Equal(meanSquaredError, result.CVPRESS, Math.Max(meanSquaredError * 0.01, 1e-9));
             }
         }
     }

@@ -215,8 +215,13 @@ namespace Tests
             Assert.True(App.Get<ToolStripMenuItem>(form, "mnuTransformABS").Checked);
             Assert.False(App.Get<ToolStripMenuItem>(form, "mnuTransform2DA").Checked);
 
+            // An excluded row keeps a ticked box through the grid's refill.
+            CustomDataGridView trainingSet = App.Get<CustomDataGridView>(form, "gridTrainingSet");
+            trainingSet.Rows[1].Cells[0].Value = true;
             App.Call(form, "mnuTransformSpectra_Click", App.Get<ToolStripMenuItem>(form, "mnuTransform1DA"), null);
             Assert.Equal(1.8f, form.currentModel.TrainingSetRows[0].Spectra[10], 5);
+            Assert.True(form.currentModel.TrainingSetRows[1].Exclude, "row not excluded");
+            Assert.Equal((object)true, trainingSet.Rows[1].Cells[0].Value);
         }
 
         [Fact]

@@ -648,6 +648,8 @@ namespace ModelBuilder
                 }
 
                 rows[index].CreateCells(this.gridTrainingSet, values);
+                // Mono's check box cell draws only a bool true as ticked, not the string "True".
+                rows[index].Cells[EXCLUDE_FROM_TRAINING].Value = currentRow.Exclude;
             }
 
             if (rows.Count() != 0)
@@ -1158,9 +1160,8 @@ namespace ModelBuilder
                                 bool result = false;
                                 gp.Reset();
                                 gp.AddLines(points);
-                                gp.Widen(new Pen(Color.Black, (float)pointOffset));
-                                Region region = new Region(gp);
-                                result = region.IsVisible(clickPoint);
+                                // Mono's libgdiplus has no GdipWidenPath, so the outline test replaces Widen and Region.IsVisible.
+                                result = gp.IsOutlineVisible(clickPoint, new Pen(Color.Black, (float)pointOffset));
                                 if (result) {
                                     currentCount += 1;
                                     // When several curves are hit, the last one wins.
@@ -6706,7 +6707,7 @@ namespace ModelBuilder
                         }
                         num2++;
                     }
-                    if ((strArray.Count<string>() - num5) == 0)
+                    if ((strArray.Count<string>() - (hasHeaderRow ? 1 : 0) - num5) == 0)
                     {
                         hasInvalidFormat = true;
                     }

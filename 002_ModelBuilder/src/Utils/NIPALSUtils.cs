@@ -258,8 +258,6 @@ namespace ModelBuilder.Utils {
                 for (int i = 0; i < cvSubsets[k].Length; i++) {
                     result.CVPredictedValues[cvSubsets[k][i]] = 1.0f;
                     result.IndividualRMSECV[cvSubsets[k][i]] = 1.0f;
-                    tstList.Add((float)Math.Abs(aReferenceValues[cvSubsets[k][i]] - 1.0));
-                    totalSum++;
                 }
 
                 algNipals = new PLS1NipalsAlgorithm();
