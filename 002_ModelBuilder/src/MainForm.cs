@@ -1160,7 +1160,7 @@ namespace ModelBuilder
                                 bool result = false;
                                 gp.Reset();
                                 gp.AddLines(points);
-                                // Mono's libgdiplus has no GdipWidenPath, so the outline test replaces Widen and Region.IsVisible.
+                                // Mono's libgdiplus lacks GdipWidenPath; the outline test with the same pen asks the same.
                                 result = gp.IsOutlineVisible(clickPoint, new Pen(Color.Black, (float)pointOffset));
                                 if (result) {
                                     currentCount += 1;
