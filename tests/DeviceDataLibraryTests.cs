@@ -66,6 +66,10 @@ namespace Tests
             Assert.Equal(new[] { "0.75" }, m.ModelMacroValues);
             Assert.Equal(335f, m.NativeWavelengths[10]);
 
+            byte[] bytes = File.ReadAllBytes(path);
+            File.WriteAllBytes(path, bytes.Take(bytes.Length - 14).ToArray());
+            Assert.Empty(MeasurementDataUtils.LoadMeasurement(path).ModelMacroNames);
+
             var all = MeasurementDataUtils.LoadMeasurements(new[] { path, Path.Combine(folder, "missing.f750dat") });
             Assert.Equal(2, all.Count);
             Assert.Null(all[1]);
@@ -91,8 +95,8 @@ namespace Tests
         [Fact]
         public void Export_WritesSpectraDetailAndSummaryRowsForVersion3Files()
         {
-            string a = new MeasurementFile { Version = 3, FirstWavelength = 291, NumberOfWavelengths = 4, InterpolatedBlocks = 3 }.Write(Path.Combine(folder, "a.f750dat"));
-            string b = new MeasurementFile { Version = 3, FirstWavelength = 291, NumberOfWavelengths = 4, InterpolatedBlocks = 3, PredictionNames = new string[0], PredictionValues = new float[0] }.Write(Path.Combine(folder, "b.f750dat"));
+            string a = new MeasurementFile { Version = 3, FirstWavelength = 291, NumberOfWavelengths = 4 }.Write(Path.Combine(folder, "a.f750dat"));
+            string b = new MeasurementFile { Version = 3, FirstWavelength = 291, NumberOfWavelengths = 4, PredictionNames = new string[0], PredictionValues = new float[0] }.Write(Path.Combine(folder, "b.f750dat"));
 
             string spectra = Path.Combine(folder, "spectra.csv");
             MeasurementDataUtils.Export(spectra, (int)MeasurementDataUtils.ScanTypes.Interpolated2ndDerivativeAbsorbanceSpectra, new[] { a, b });
@@ -116,10 +120,14 @@ namespace Tests
             Assert.Equal("N/A", lines[2].Split(',')[5]);
 
             string summary = Path.Combine(folder, "summary.csv");
+            File.WriteAllLines(summary, Enumerable.Repeat("stale", 5));
             MeasurementDataUtils.Export(summary, -2, new[] { a });
             lines = ReadCsv(summary);
+            Assert.Equal(2, lines.Length);
             Assert.Equal("Filename,Timestamp,Model,Name 1,Value 1,Model Fit 1,Name 2,Value 2,Model Fit 2,Lot,Sample,Latitude,Longitude", lines[0]);
             Assert.Equal(new[] { "Apple", "Brix", "12.5", "0.9", "N/A", "N/A", "N/A", "7", "3", "45.5000000", "-122.2500000", "" }, lines[1].Split(',').Skip(2).ToArray());
+
+            Assert.Throws<FileNotFoundException>(() => MeasurementDataUtils.Export(summary, -2, new[] { a, Path.Combine(folder, "missing.f750dat") }));
         }
 
         [Fact]
@@ -143,14 +151,19 @@ namespace Tests
         {
             string path = new MeasurementFile().Write(Path.Combine(folder, "m.f750dat"));
             string set = MeasurementFile.WriteTrainingSet(Path.Combine(folder, "t.f750ts"), 1, i => new MeasurementFile { ModelName = "Training Set" });
-            ListView list = FilesList(true, new[] { path, "", "Measurement" }, new[] { set, "", "Training Set" });
+            string none = new MeasurementFile { PredictionNames = new string[0], PredictionValues = new float[0] }.Write(Path.Combine(folder, "n.f750dat"));
+            ListView list = FilesList(true, new[] { path, "", "Measurement" }, new[] { set, "", "Training Set" }, new[] { none, "", "Measurement" });
 
             Assert.True(ExportDataUtils.ExportData(ExportDataUtils.ExportType.Measurements, true, "m.csv", folder, null, list, false));
             string[] lines = ReadCsv(Path.Combine(folder, "m.csv"));
             Assert.Equal("Filename, Created Date & Time, Model, Prediction 0 Name, Prediction 0 Value, GPS Fix Quality, Latitude, Longitude", lines[0]);
-            Assert.Equal(5, lines.Length);
+            Assert.Equal(6, lines.Length);
             Assert.StartsWith("m.f750dat," + new DateTime(2020, 5, 6, 7, 8, 9) + ",Apple, Brix,12.5,1.0000000, 45.5000000, -122.2500000,", lines[1]);
             Assert.Contains(",Specimen #1 Temp: 2, Brix,", lines[3]);
+            Assert.Contains(",Apple, N/A,N/A,1.0000000, 45.5000000,", lines[5]);
+
+            Assert.True(ExportDataUtils.ExportData(ExportDataUtils.ExportType.Measurements, true, "empty.csv", folder, null, FilesList(false, new[] { path, "", "Measurement" }), false));
+            Assert.Single(ReadCsv(Path.Combine(folder, "empty.csv")));
 
             string details = Path.Combine(folder, "d.csv");
             ExportDataUtils.ExportDataEx(ExportDataUtils.ExportType.MeasurementsAndDetails, true, details, null, null, list, true, false, 0, false);
@@ -159,6 +172,7 @@ namespace Tests
             Assert.EndsWith("Spectrometer Saturation Counts, Lamp Stability, Lamp Age, C0, C1, C2, C3, C4, C5", lines[0]);
             Assert.Contains(", 2, 1.2.3, 9, 8, 123.4, 56.7, 3.9, 88.5%, 5.1, 5, ", lines[1]);
             Assert.EndsWith("Passed, 3600, 300, 3.5, 0, 0, 0, 0, 0.75, ", lines[1]);
+            Assert.Contains(",Apple, " + string.Concat(Enumerable.Repeat("N/A,", 8)) + "1.0000000, ", lines[lines.Length - 1]);
         }
 
         [Fact]
@@ -185,23 +199,25 @@ namespace Tests
         }
 
         [Fact]
-        public void ExportDataEx_CustomBinSizeWritesTheSmoothedSecondDerivative()
+        public void ExportDataEx_CustomBinSizeWritesTheChosenSpectrumOfTheInterpolatedAbsorbance()
         {
             // Pixel i lies at 285 + 3.5 i nm and holds absorbance 0.0001 i², so a 7 nm bin k is
-            // pixel 2k with absorbance 0.0004 k², whose second derivative per bin is 0.0008.
+            // pixel 2k with absorbance 0.0004 k², whose derivatives per bin are 0.0008 k and 0.0008.
             string path = new MeasurementFile { C0 = 285, Reflectance = i => (float)Math.Pow(10, -0.0001 * i * i) }.Write(Path.Combine(folder, "m.f750dat"));
             string output = Path.Combine(folder, "bins.csv");
 
-            ExportDataUtils.ExportDataEx(ExportDataUtils.ExportType.AbsorbanceSpectra, true, output, null, null, FilesList(false, new[] { path, "", "Measurement" }), true, true, 7, false);
+            foreach (var type in new[] { ExportDataUtils.ExportType.AbsorbanceSpectra, ExportDataUtils.ExportType.FirstDerivativeAbsorbanceSpectra, ExportDataUtils.ExportType.SecondDerivativeAbsorbanceSpectra })
+            {
+                ExportDataUtils.ExportDataEx(type, true, output, null, null, FilesList(false, new[] { path, "", "Measurement" }), true, true, 7, false);
 
-            string[] lines = ReadCsv(output);
-            Assert.Equal(" 292", lines[0].Split(',')[5]);
-            float[] values = lines[1].Split(',').Skip(4).Take(400).Select(float.Parse).ToArray();
-            Assert.Equal(0f, values[0]);
-            Assert.Equal(0f, values[1]);
-            for (int k = 2; k <= 125; k++)
-                Assert.Equal(0.0008, values[k], 4);
-            Assert.Equal(0f, values[399]);
+                string[] lines = ReadCsv(output);
+                Assert.Equal(" 292", lines[0].Split(',')[5]);
+                float[] values = lines[1].Split(',').Skip(4).Take(400).Select(float.Parse).ToArray();
+                Assert.Equal(type == ExportDataUtils.ExportType.AbsorbanceSpectra ? 0.0004f : 0f, values[1], 4);
+                for (int k = 2; k <= 125; k++)
+                    Assert.Equal(type == ExportDataUtils.ExportType.AbsorbanceSpectra ? 0.0004 * k * k : type == ExportDataUtils.ExportType.FirstDerivativeAbsorbanceSpectra ? 0.0008 * k : 0.0008, values[k], 4);
+                Assert.Equal(0f, values[399]);
+            }
         }
 
         [Fact]
@@ -228,6 +244,11 @@ namespace Tests
             Assert.Equal(1000f + 891f / 3.5f, row[302], 3);
             Assert.Equal(0f, row[303]);
 
+            ExportDataUtils.ExportDataEx(ExportDataUtils.ExportType.ReflectanceSpectra, true, interpolated, null, null, list, true, false, 0, true);
+            Assert.Equal(new[] { "123.4/56.7", " 0", " 0", " 0", " 0", " 0", " 0.25" }, ReadCsv(interpolated)[1].Split(',').Take(7).ToArray());
+            ExportDataUtils.ExportDataEx(ExportDataUtils.ExportType.NormalizedShutterOpenSpectra, true, interpolated, null, null, list, true, false, 0, true);
+            Assert.Equal(307, ReadCsv(interpolated)[1].Split(',').Length - 1);
+
             string raw = Path.Combine(folder, "scan.raw");
             File.WriteAllBytes(raw, Enumerable.Range(0, 256).SelectMany(i => BitConverter.GetBytes(i * 0.5f)).ToArray());
             string diagnostic = Path.Combine(folder, "diagnostic.csv");
@@ -247,6 +268,17 @@ namespace Tests
             Assert.Equal("1.5,2", converter.ConvertTo(null, null, new[] { 1.5f, 2f }, typeof(string)));
             Assert.Equal("1,2\n3", converter.ConvertTo(null, null, new[] { new[] { 1f, 2f }, new[] { 3f } }, typeof(string)));
             Assert.Null(converter.ConvertTo(null, null, new[] { 1.0 }, typeof(string)));
+
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal("1.5,2\n0.25", converter.ConvertTo(null, null, new[] { new[] { 1.5f, 2f }, new[] { 0.25f } }, typeof(string)));
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
     }
 }

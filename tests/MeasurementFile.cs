@@ -20,8 +20,6 @@ namespace Tests
         public Func<int, float> Absorbance = i => 0.5f + 0.001f * i;
         public Func<int, float> RawPixel = i => 1000 + i;
         public Func<int, float> Reflectance = i => 0.25f;
-        // MeasurementDataUtils.Export reads three interpolated blocks where LoadMeasurement reads four.
-        public int InterpolatedBlocks = 4;
         public string[] PredictionNames = { "Brix" };
         public float[] PredictionValues = { 12.5f };
         public ushort Lot = 7, Sample = 3;
@@ -45,7 +43,7 @@ namespace Tests
             for (int block = 0; block < 4; block++)
                 for (int i = 0; i < 256; i++) w.Write(RawPixel(i) + block);
             for (int i = 0; i < 256; i++) w.Write(Version >= 9 ? Reflectance(i) : (float)-Math.Log10(Reflectance(i)));
-            for (int block = 0; block < InterpolatedBlocks; block++)
+            for (int block = 0; block < 4; block++)
                 for (int i = 0; i < NumberOfWavelengths; i++) w.Write(Absorbance(i) * (block + 1));
             if (Version >= 7)
                 for (int block = 0; block < 8; block++)

@@ -36,18 +36,19 @@ namespace DeviceDataLibrary
                         string[] s = (string[])value;
                         return String.Join(",", s);
                     }
-                    // Each row becomes one line: {{1,2},{3}} gives "1,2\n3".
+                    // Each row becomes one line: {{1,2},{3}} gives "1,2\n3". Fractions always use a
+                    // point, so a decimal comma never mixes with the separator.
                     if (t == typeof(float[][]))
                     {
                         Array y = (Array)value;
                         string[] s = new string[y.Length];
                         for (int i = 0; i < s.Length; i++)
-                            s[i] = String.Join(",", (float[])y.GetValue(i));
+                            s[i] = String.Join(",", ((float[])y.GetValue(i)).Select(v => v.ToString(CultureInfo.InvariantCulture)));
                         return String.Join("\n", s);
                     }
                     // Any other type is assumed to be float[]; a failing cast is caught below.
                     float[] r = (float[])value;
-                    return String.Join(",", r);
+                    return String.Join(",", r.Select(v => v.ToString(CultureInfo.InvariantCulture)));
                 }
                 return base.ConvertTo(context, culture, value, destinationType);
             }

@@ -164,7 +164,8 @@ namespace DeviceDataLibrary
                         // The version of the first listed file alone chooses the column layout for
                         // the whole export. Mixing files whose versions fall on different sides of
                         // 5 or 9 gives rows that do not line up with the header.
-                        int fileVersion = MeasurementDataUtils.DetectVersion(Path.Combine(selectedItems[0].Text, selectedItems[0].SubItems[0].Text));
+                        // With no files the header alone is written, in the layout of version 0.
+                        int fileVersion = selectedItems.Count == 0 ? 0 : MeasurementDataUtils.DetectVersion(Path.Combine(selectedItems[0].Text, selectedItems[0].SubItems[0].Text));
                         // Versions 10 to 127 are rejected, and the output file has already been
                         // created by this point. Versions of 128 and above pass this check.
                         if (fileVersion>9 && fileVersion<128)
@@ -266,14 +267,16 @@ namespace DeviceDataLibrary
                                             }
 
                                             //Predictions
+                                            // A measurement without predictions fills every
+                                            // prediction column of the header with N/A: two per
+                                            // prediction, eight with details, or the one blank
+                                            // column that the header has when no file has any.
                                             if (measurement.ModelPredictionValues.Count() == 0)
                                             {
-                                                outputCSV.Write("N/A,");
-                                                outputCSV.Write("N/A,");
-                                                outputCSV.Write("N/A,");
-                                                outputCSV.Write("N/A,");
-                                                outputCSV.Write("N/A,");
-                                                outputCSV.Write("N/A,");
+                                                for (int j = 0; j < Math.Max(1, maxPredictions * (aType == ExportType.MeasurementsAndDetails ? 8 : 2)); j++)
+                                                {
+                                                    outputCSV.Write("N/A,");
+                                                }
                                             }
                                             for (int j = 0; j < measurement.ModelPredictionValues.Count(); j++)
                                             {
@@ -335,8 +338,8 @@ namespace DeviceDataLibrary
                                             }
                                             else
                                             {
-                                                outputCSV.Write(measurement.ShutterClosedSlope + ", ");
-                                                outputCSV.Write(measurement.ShutterOpenSlope + ", ");
+                                                outputCSV.Write(measurement.BeforeLampOnShutterOpenBoardTemperature + ", ");
+                                                outputCSV.Write(measurement.AfterLampOnShutterOpenBoardTemperature + ", ");
                                                 outputCSV.Write(measurement.BeforeLampOnShutterClosedBoardTemperature + ", ");
                                                 outputCSV.Write(measurement.AfterLampOnShutterClosedBoardTemperature + ", ");
                                                 outputCSV.Write(measurement.BeforeLampOffShutterOpenBoardTemperature + ", ");
@@ -438,9 +441,18 @@ namespace DeviceDataLibrary
                                             {
                                                 spectra = measurement.ReflectanceSpectra;
                                                 // Reflectance uses both integration times, written
-                                                // as open/closed. No comma follows it, so this cell
-                                                // runs into the first spectrum value.
-                                                outputCSV.Write(measurement.ShutterOpenIntegrationTime + "/" + measurement.ShutterClosedIntegrationTime);
+                                                // as open/closed in one cell.
+                                                outputCSV.Write(measurement.ShutterOpenIntegrationTime + "/" + measurement.ShutterClosedIntegrationTime + ", ");
+                                            }
+                                            else if (aType == ExportType.NormalizedShutterClosedSpectra)
+                                            {
+                                                spectra = measurement.NormalizedShutterClosedSpectra;
+                                                outputCSV.Write(measurement.ShutterClosedIntegrationTime + ", ");
+                                            }
+                                            else if (aType == ExportType.NormalizedShutterOpenSpectra)
+                                            {
+                                                spectra = measurement.NormalizedShutterOpenSpectra;
+                                                outputCSV.Write(measurement.ShutterOpenIntegrationTime + ", ");
                                             }
 
                                             float[] interpolatedSpectra = new float[measurement.InterpolatedWavelengths.Length];
@@ -566,11 +578,15 @@ namespace DeviceDataLibrary
                                                 measurement.C4, measurement.C5, aCustomBinSize, measurement.NativeWavelengths, ref interpolatedReflectance, absorbance);
 
                                             float[] derivatives = new float[interpolatedReflectance.Length];
-                                            // With a custom bin size, the smoothed second
-                                            // derivative of the interpolated absorbance is
-                                            // written, whichever of the three absorbance types was
-                                            // chosen.
-                                            Utils.CalculateSmoothed2ndDerivativeAbsorbanceSpectra(derivatives, interpolatedReflectance);
+                                            // With a custom bin size, the interpolated absorbance
+                                            // or its smoothed first or second derivative is
+                                            // written, as chosen.
+                                            if (aType == ExportType.AbsorbanceSpectra)
+                                                derivatives = interpolatedReflectance;
+                                            else if (aType == ExportType.FirstDerivativeAbsorbanceSpectra)
+                                                Utils.CalculateSmoothed1stDerivativeAbsorbanceSpectra(derivatives, interpolatedReflectance);
+                                            else
+                                                Utils.CalculateSmoothed2ndDerivativeAbsorbanceSpectra(derivatives, interpolatedReflectance);
 
                                             for (int i = 0; i < interpolatedReflectance.Length; i++)
                                             {

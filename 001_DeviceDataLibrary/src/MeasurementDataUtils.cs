@@ -199,15 +199,15 @@ namespace DeviceDataLibrary
 
         /// <summary>
         /// Any failure, including an unknown version, a missing file or a short read, becomes a
-        /// null return. The stream is not closed on that path.
+        /// null return.
         /// </summary>
         public static Measurement LoadMeasurement(string aFilename)
         {
             try { 
-                FileStream fs = File.Open(aFilename, FileMode.Open, FileAccess.Read, FileShare.Read);
-                var lMeasurement = LoadMeasurement(Path.GetFileName(aFilename), fs, 0);
-                fs.Close();
-                return lMeasurement;
+                using (FileStream fs = File.Open(aFilename, FileMode.Open, FileAccess.Read, FileShare.Read))
+                {
+                    return LoadMeasurement(Path.GetFileName(aFilename), fs, 0);
+                }
             }
             catch { return null; }
         }
@@ -260,7 +260,7 @@ namespace DeviceDataLibrary
                 if ((lStartDateTime.Ticks < (new DateTime(2012, 1, 1).Ticks)) || (lStartDateTime.Ticks > (new DateTime(2100, 1, 1)).Ticks)) { throw new Exception("Error!"); }
                 lMeasurement.CreatedDateTime = lStartDateTime;
             }
-            catch { lMeasurement.CreatedDateTime = lStartDateTime; }
+            catch { lMeasurement.CreatedDateTime = new DateTime(); }
 
 
             //Model
@@ -889,7 +889,8 @@ namespace DeviceDataLibrary
             byte[] lStringLength = new byte[sizeof(UInt16)];
             // The macro section is a count byte, then for each macro a UInt16 length and UTF-8
             // name, then a UInt16 length and UTF-8 value. Names and values stay paired by index.
-            byte lNumMacros = (byte)fs.ReadByte();
+            // A file that ends before this section reads -1, which adds no macros.
+            int lNumMacros = fs.ReadByte();
           
             for (int i = 0; i < lNumMacros; i++)
             {
@@ -942,18 +943,19 @@ namespace DeviceDataLibrary
         /// <summary>
         /// Writes one CSV. The header comes from the first file's version and calibration, then
         /// there is one row per file. aSpectraID 0 and up selects a spectrum, -1 gives the full
-        /// detail row, and -2 gives the prediction summary. Exceptions are only written to the
-        /// console, so a partial file can remain.
+        /// detail row, and -2 gives the prediction summary. An exception is written to the console,
+        /// the output file is closed and the exception is passed on; a partial file can remain.
         /// </summary>
         public static void Export(string aOutputFileName, int aSpectraID, string[] aFiles)
         {
+            FileStream lOutputStream = null;
             try
             {
                 // The header layout for -1 comes from the first file alone. Mixing versions in one
                 // batch can leave rows and header columns misaligned.
                 int lVersion = DetectVersion(aFiles[0]);
 
-                FileStream lOutputStream = File.OpenWrite(aOutputFileName);
+                lOutputStream = File.Create(aOutputFileName);
                 streamWriter = new StreamWriter(lOutputStream);
 
                 // Must run before the header and before ExportData. Both read the static grid and
@@ -1110,6 +1112,11 @@ namespace DeviceDataLibrary
             catch (Exception lEx)
             {
                 Console.WriteLine("Exception encountered: " + lEx.ToString());
+                if (lOutputStream != null)
+                {
+                    lOutputStream.Close();
+                }
+                throw;
             }
         }
 
@@ -1182,8 +1189,8 @@ namespace DeviceDataLibrary
                     //skip the spectra
                     fs.Seek(SPECTROMETER_PIXEL_COUNT * sizeof(float) * 5, SeekOrigin.Current);
 
-                    //skip the interpolated spectra
-                    fs.Seek(4 * interpolatedWavelengths.Length * 3, SeekOrigin.Current);
+                    //skip the four interpolated spectra, as LoadMeasurement reads them
+                    fs.Seek(4 * interpolatedWavelengths.Length * 4, SeekOrigin.Current);
 
                     //Prediction Types
                     int lModelCount = fs.ReadByte();

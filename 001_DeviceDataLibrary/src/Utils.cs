@@ -39,6 +39,18 @@ namespace DeviceDataLibrary
         }
 
         /// <summary>
+        /// Writes the 5-point quadratic Savitzky-Golay first derivative of aInput into aOutput.
+        /// The two points at each end, which the window cannot reach, stay 0.
+        /// </summary>
+        public static void CalculateSmoothed1stDerivativeAbsorbanceSpectra(float[] aOutput, float[] aInput)
+        {
+            for (int i = 2; i < aInput.Length - 2 && i < aOutput.Length; i++)
+            {
+                aOutput[i] = (-2 * aInput[i - 2] - aInput[i - 1] + aInput[i + 1] + 2 * aInput[i + 2]) / 10.0f;
+            }
+        }
+
+        /// <summary>
         /// Writes the 5-point quadratic Savitzky-Golay second derivative of aInput into aOutput.
         /// The two points at each end, which the window cannot reach, stay 0.
         /// </summary>
