@@ -75,12 +75,27 @@ namespace Plugin
             App.Call(form, "ReDrawPreview");
             Assert.True(Shown(form, "ModelNameVariable").Visible);
 
+            // A rule that holds for an element the preview leaves out still renders, and quotes
+            // and backslashes show as typed.
+            rule.Condition = ScreenRule.ScreenRuleConditionType.LessThan;
+            ((ScreenRule.HideScreenElementAction)rule.ActionDetails).ElementToHide = text.Name;
+            App.Call(form, "ReDrawPreview");
+            Assert.Equal("", App.Get<ErrorProvider>(form, "errDeviceView").GetError(App.Get<Panel>(form, "picPreview")));
+            Assert.Null(Shown(form, "StaticText_11"));
+            ((ScreenRule.HideScreenElementAction)rule.ActionDetails).ElementToHide = "ModelNameVariable";
+            text.Text = "say \"hi\" \\ bye";
+            App.Call(form, "ReDrawPreview");
+            Assert.Equal("say \"hi\" \\ bye", Shown(form, "StaticText_11").Text);
+
             // Names must be identifiers, and unique while edited in the property grid.
             Assert.Equal("Names can only contain alphanumeric values (A-Z and 0-9).  Underscores \"_\" are also allowed but only when used to concatenate.",
                 Assert.Throws<Exception>(() => text.Name = "two words").Message);
             form.pgScreenElements.Focus();
             Assert.True(form.pgScreenElements.Focused);
             Assert.Equal("This name is already being used by another element.", Assert.Throws<Exception>(() => text.Name = "modelnamevariable").Message);
+            text.Name = "STATICTEXT_11";
+            Assert.Equal("STATICTEXT_11", text.Name);
+            text.Name = "StaticText_11";
 
             list.SelectedIndex = list.Items.IndexOf(text.Name);
             App.Call(form, "mnuRemoveScreenElement_Click", null, null);
@@ -92,13 +107,19 @@ namespace Plugin
             App.Call(form, "newLabel_MouseMove", lotLabel, new MouseEventArgs(MouseButtons.Left, 0, 25, 15, 0));
             App.Call(form, "newLabel_MouseUp", lotLabel, new MouseEventArgs(MouseButtons.Left, 1, 25, 15, 0));
             Assert.Equal(new Point(28, 139), ((ModelBuilder.DeviceView.Label)form.currentModel.ScreenElements.Single(e => e.Name == "LotAndSampleVariable")).Location);
+
+            // A design without a simulated device state still renders.
+            list.SelectedIndex = list.Items.IndexOf("Simulated Device State");
+            App.Call(form, "mnuRemoveScreenElement_Click", null, null);
+            Assert.DoesNotContain(form.currentModel.ScreenElements, e => e is SimulatedEnvironment);
+            Assert.Equal("", App.Get<ErrorProvider>(form, "errDeviceView").GetError(App.Get<Panel>(form, "picPreview")));
         }
 
         [Fact]
         public void Preview_ShowsTheCompilersResponseWhenTheScreenDoesNotCompile()
         {
             MainForm form = App.Start();
-            Add<StaticTextLabel>(form, "mnuAddStaticText_Click").Text = "say \"hi\"";
+            Add<RatioIndexLabel>(form, "mnuAddRatioIndex_Click").Formula = "A[900 / 2";
 
             App.Call(form, "ReDrawPreview");
 

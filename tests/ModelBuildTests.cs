@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
 using CenterSpace.NMath.Core;
+using CenterSpace.NMath.Stats;
 using DeviceDataLibrary;
 using ModelBuilder;
 using ModelBuilder.Data;
@@ -143,6 +144,37 @@ namespace Tests
             Assert.True(App.Get<TrackBar>(form, "trkMinimumR2").Enabled);
             Assert.Equal("0.95", App.Get<Label>(form, "lblMinimumR2Value").Text);
 
+            // The worst specimen is the one whose held-out error is largest, counted among the
+            // rows left in the model.
+            form.currentModel.TrainingSetRows[0].Exclude = true;
+            form.currentModel.KnownValueRows[5].Values[0] += 2;
+            WithProgress(true, (status, progress) => { }, () => hunt = SearchSpectra.WavelengthHunt(form.currentModel));
+            Assert.Equal(6, hunt[0][100].worstSpecimen);
+
+            // Each fit keeps the coefficients of the fit on every row and predicts each row from
+            // the others.
+            DoubleMatrix x = new DoubleMatrix(8, 1);
+            DoubleVector y = new DoubleVector(8);
+            for (int s = 0; s < 8; s++)
+            {
+                x[s, 0] = form.currentModel.TrainingSetRows[s].Spectra[100];
+                y[s] = form.currentModel.KnownValueRows[s].Values[0];
+            }
+            WindowHuntingUtils.NIPALSResults fit = WindowHuntingUtils.ExecuteNIPALS(x, y, 1, 1);
+            PLS1NipalsAlgorithm full = new PLS1NipalsAlgorithm(), others = new PLS1NipalsAlgorithm();
+            new PLS1(full).Calculate(x, y, 1);
+            DoubleMatrix rest = new DoubleMatrix(7, 1);
+            DoubleVector restY = new DoubleVector(7);
+            for (int s = 1; s < 8; s++)
+            {
+                rest[s - 1, 0] = x[s, 0];
+                restY[s - 1] = y[s];
+            }
+            PLS1 restFit = new PLS1(others);
+            restFit.Calculate(rest, restY, 1);
+            Assert.Equal(full.RegressionVector[0], fit.RegressionCoefficients[0], 6);
+            Assert.Equal(restFit.Predict(new DoubleVector(new[] { x[0, 0] })), fit.CVPredictedValues[0], 4);
+
             // A hunt with no positive R² leaves the slider disabled.
             form.currentModel.huntingResults = new[] { hunt[0].Select(r => new SearchSpectra.WavelengthHuntResults(r.Pixel, -1, -1, -1, -1)).ToList() };
             App.Call(form, "ApplyHuntResults", 0);
@@ -205,6 +237,8 @@ namespace Tests
         {
             MainForm form = FormWithTrainingSet(5, 5);
             TabPage analysis = App.Get<TabPage>(form, "tpModelAnalysis");
+            // Dry Matter is in units whose errors are above one.
+            ModelDataTests.Import(form, () => form.currentModel.KnownValueRows.ForEach(r => r.Values[0] *= 10000));
 
             Assert.Empty(Build(form));
             ComboBox graphs = App.Get<ComboBox>(form, "cboAnalysisGraph");
@@ -226,6 +260,18 @@ namespace Tests
             }
             Assert.Equal("Wavelength Influence", graphs.Items[7]);
             Assert.Same(App.Get<Chart>(form, "chartWavelengthInfluence"), analysis.Controls.OfType<Chart>().Single(c => c.Visible));
+
+            // The error/deviation ratio divides by the standard error as it is.
+            referenceValues.SelectedIndex = 0;
+            graphs.SelectedIndex = 5;
+            Series ratio = App.Get<Chart>(form, "chartRPD").Series[1];
+            Assert.True(results[0][0].StandardError > 1, "standard error " + results[0][0].StandardError);
+            Assert.Equal(MathUtils.StandardDeviation(results[0][0].ReferenceValues.ToArray()) / results[0][0].StandardError, ratio.Points[0].YValues[0], 1e-3 * ratio.Points[0].YValues[0]);
+
+            // Negative predictions stay inside the prediction error plot.
+            App.Call(form, "SetupPredictionErrorGraph", new[] { -2f, 1f }, new[] { -2.5f, 1f }, new[] { -1f, 2f });
+            Axis errorAxis = App.Get<Chart>(form, "chartPredictionError").ChartAreas[0].AxisY;
+            Assert.True(errorAxis.Minimum < -2.5 && errorAxis.Maximum > 2, errorAxis.Minimum + " " + errorAxis.Maximum);
 
             // Picking 3 components in the list redraws with that count and exports it.
             graphs.SelectedIndex = 4;
@@ -266,6 +312,11 @@ namespace Tests
                 double meanSquaredError = result.ReferenceValues.Select((reference, i) => Math.Pow(reference - result.CVPredictedValues[i], 2)).Average();
                 // The predictions are kept as floats, so the two agree to within their rounding.
                 Assert.Equal(meanSquaredError, result.CVPRESS, Math.Max(meanSquaredError * 0.01, 1e-9));
+                for (int i = 0; i < result.ReferenceValues.Length; i++)
+                {
+                    Assert.Equal(Math.Abs(result.ReferenceValues[i] - result.CVPredictedValues[i]), result.IndividualRMSECV[i], 1e-3 * (1 + Math.Abs(result.ReferenceValues[i])));
+                    Assert.Equal(Math.Abs(result.ReferenceValues[i] - result.PredictedValues[i]), result.IndividualRMSEC[i], 1e-3 * (1 + Math.Abs(result.ReferenceValues[i])));
+                }
             }
         }
     }

@@ -123,6 +123,14 @@ namespace Tests
             Assert.Equal(0f, model.TrainingSetRows[1].Spectra[19]);
             Assert.Equal(1.02f, model.TrainingSetRows[1].Spectra[20], 5);
             Assert.Equal(5.02f, model.TrainingSetRows[4].AbsorbanceSpectra[20], 5);
+
+            // A later record that starts with a nonzero byte has its header one byte further on.
+            file[2 + 5 * 16383] = 1;
+            Array.Copy(file, 2 + 5 * 16383 + 1, file, 2 + 5 * 16383 + 2, 16000);
+            File.WriteAllBytes(path, file);
+            model.ImportTrainingSet(path, true, false, 0, 10);
+            Assert.Equal(6, model.TrainingSetRows.Count);
+            Assert.Equal(5.02f, model.TrainingSetRows[5].Spectra[20], 5);
         }
 
         [Fact]
@@ -134,10 +142,14 @@ namespace Tests
             string noHeader = Path.Combine(folder, "rv2.csv");
             File.WriteAllText(noHeader, "1, 4.5\n");
 
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
             Import(form, () =>
             {
+                // Decimal points are read as such where the machine writes decimal commas.
+                System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
                 form.currentModel.ImportReferenceValues(withHeader, true, true);
                 form.currentModel.ImportReferenceValues(noHeader, false, false);
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
             });
 
             Assert.Equal(new[] { " Dry Matter", " TSS" }, form.currentModel.KnownValueColumns.Select(c => c.Title));
@@ -146,6 +158,12 @@ namespace Tests
             CustomDataGridView grid = App.Get<CustomDataGridView>(form, "gridReferenceValues");
             Assert.Equal("5.80", grid.Rows[1].Cells[2].Value);
             Assert.Equal("", grid.Rows[2].Cells[2].Value);
+
+            // Two columns may share a title.
+            File.WriteAllText(withHeader, "Specimen #,Brix,Brix\n1,3,4\n");
+            Import(form, () => form.currentModel.ImportReferenceValues(withHeader, true, true));
+            App.Call(form, "UpdateModelWithUI");
+            Assert.Equal(new[] { 3f, 4f }, form.currentModel.KnownValueRows[0].Values.Take(2));
         }
 
         [Fact]
@@ -164,9 +182,22 @@ namespace Tests
             trainingSet.Rows[1].Cells[0].Value = "True";
             trainingSet.Rows[2].Cells[1].Value = "7";
             modelSpectra.Rows[0].Cells[0].Value = "700-800";
+            float lastValue = form.currentModel.TrainingSetRows[0].Spectra[305];
             App.Call(form, "UpdateModelWithUI");
             Assert.True(form.currentModel.TrainingSetRows[1].Exclude, "row not excluded");
             Assert.Equal(7, form.currentModel.TrainingSetRows[2].SpecimenNumber);
+            Assert.Equal(lastValue, form.currentModel.TrainingSetRows[0].Spectra[305]);
+
+            // A row with fewer spectrum values shows zeros past its end.
+            Import(form, () => form.currentModel.TrainingSetRows[4].Spectra = new[] { 9f });
+            Assert.Equal("9", trainingSet.Rows[4].Cells[3].Value);
+            Assert.Equal("0", trainingSet.Rows[4].Cells[4].Value);
+
+            // A pasted block whose first line holds the wavelength captions starts at its data.
+            Clipboard.SetText("\t\t\t" + string.Join("\t", Enumerable.Range(0, 306).Select(k => (285 + 3 * k) + " nm")) + "\r\nFalse\t8\tPasted\t1.5\t2.5\r\n");
+            trainingSet.CurrentCell = trainingSet[0, 0];
+            Assert.Empty(App.Answering(() => App.Call(trainingSet, "gridShared_KeyDown", trainingSet, new KeyEventArgs(Keys.Control | Keys.V))));
+            Assert.Equal(new object[] { 8, "Pasted", 2.5f }, new[] { form.currentModel.TrainingSetRows[0].SpecimenNumber, (object)form.currentModel.TrainingSetRows[0].Name, form.currentModel.TrainingSetRows[0].Spectra[1] });
             SpectraRange range = form.currentModel.SpectraRangeRows[0].SpectraRanges[0];
             Assert.Equal("702 - 801 nm", range.Range);
             Assert.Equal(139, range.FirstPixel);
@@ -192,6 +223,11 @@ namespace Tests
             App.Call(form, "gridReferenceValuesResetCol_MouseDown", new ToolStripMenuItem("Reset Dry Matter"), null);
             Assert.Equal(new[] { "Sugar" }, form.currentModel.KnownValueColumns.Select(c => c.Title));
             Assert.Equal(5.8f, form.currentModel.KnownValueRows[1].Values[0]);
+
+            // Removing a column from its right-click menu removes that column and its spectra row.
+            App.Call(form, "gridReferenceValuesRemoveCol_MouseDown", new ToolStripMenuItem("Remove Sugar"), null);
+            Assert.Empty(form.currentModel.KnownValueColumns);
+            Assert.Empty(form.currentModel.SpectraRangeRows);
         }
 
         public string WriteReferenceValues(int aSpecimens)
@@ -259,6 +295,14 @@ namespace Tests
             Assert.Contains(model.ScreenElements, e => e.Name == "PredictionValueVariable");
             Assert.Equal("A[700] / A[900]", model.ScreenElements.OfType<RatioIndexLabel>().Single(e => e.Name == "Ratio").Formula);
             Assert.Equal("Simulated Device State", model.SimulatedEnvironment.Name);
+
+            // A model saved before the transform series holds only the Spectra of each row.
+            byte[] saved = File.ReadAllBytes(path);
+            int xmlStart = System.Text.Encoding.ASCII.GetString(saved).IndexOf("<?xml");
+            string xml = System.Text.RegularExpressions.Regex.Replace(System.Text.Encoding.UTF8.GetString(saved, xmlStart, saved.Length - xmlStart),
+                "<(Absorbance|FirstDerivative|SecondDerivative)Spectra>[^<]*</\\1Spectra>\\s*", "");
+            File.WriteAllBytes(path, saved.Take(xmlStart).Concat(System.Text.Encoding.UTF8.GetBytes(xml)).ToArray());
+            Assert.All(F750ModelFileData.Load(path).TrainingSetRows, r => Assert.Equal(r.Spectra, r.SecondDerivativeSpectra));
         }
 
         [Fact]
@@ -283,7 +327,7 @@ namespace Tests
         public void ExportCSV_WritesSpecimensNamesReferenceValuesAndSpectra()
         {
             MainForm form = App.Start();
-            form.currentModel.ImportTrainingSetV2(ExportDataUtils.ExportType.AbsorbanceSpectra, false, new[] { TrainingSet(Path.Combine(folder, "set.f750ts"), 1) }, true, false, 0, 0);
+            form.currentModel.ImportTrainingSetV2(ExportDataUtils.ExportType.AbsorbanceSpectra, false, new[] { TrainingSet(Path.Combine(folder, "set.f750ts"), 2) }, true, false, 0, 0);
             form.currentModel.ImportReferenceValues(WriteReferenceValues(1), true, true);
             string path = Path.Combine(folder, "export.csv");
 
@@ -291,8 +335,10 @@ namespace Tests
 
             string[] lines = File.ReadAllLines(path);
             Assert.StartsWith("Specimen, Name, Dry Matter, TSS, 285, 288,", lines[0]);
-            Assert.Equal(4, lines.Length);
+            Assert.Equal(7, lines.Length);
             Assert.StartsWith("1,#1 - Min Temp, 2, 5.2, 0.5, 0.51,", lines[1]);
+            // Specimen 2 has no reference values, so its cells stay empty.
+            Assert.StartsWith("2,#2 - Min Temp, , , 0.5, 0.52,", lines[4]);
         }
     }
 }

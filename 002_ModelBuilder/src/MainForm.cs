@@ -285,7 +285,9 @@ namespace ModelBuilder
             col.SortMode = DataGridViewColumnSortMode.NotSortable;
             // Width is measured with the model spectra grid's cell font and padded by 100 pixels
             // to leave room beyond the header text.
-            float width = this.CreateGraphics().MeasureString(col.HeaderText, gridModelSpectra.DefaultCellStyle.Font).Width;
+            float width;
+            using (Graphics g = this.CreateGraphics())
+                width = g.MeasureString(col.HeaderText, gridModelSpectra.DefaultCellStyle.Font).Width;
 
             col.Width = ((int)width) + 100;
             gridReferenceValues.Columns.Add(col);
@@ -340,7 +342,10 @@ namespace ModelBuilder
                 // Column i+1 in the grid maps to KnownValueColumns[i]; the same offset of one for
                 // the Specimen # column is used when header edits are written back.
                 col.HeaderText = ((KnownValueColumn)currentModel.KnownValueColumns[i]).Title;
-                float width = this.CreateGraphics().MeasureString(col.HeaderText, gridModelSpectra.DefaultCellStyle.Font).Width; col.Width = ((int)width) + 100;
+                float width;
+                using (Graphics g = this.CreateGraphics())
+                    width = g.MeasureString(col.HeaderText, gridModelSpectra.DefaultCellStyle.Font).Width;
+                col.Width = ((int)width) + 100;
                 col.SortMode = DataGridViewColumnSortMode.NotSortable;
                 gridReferenceValues.Columns.Add(col);
             }
@@ -507,6 +512,7 @@ namespace ModelBuilder
 
                 Graphics g = gridModelSpectra.CreateGraphics();
                 float width = g.MeasureString(referenceValuesHeaderCell.Value.ToString(), gridModelSpectra.DefaultCellStyle.Font).Width;
+                g.Dispose();
                 gridReferenceValues.Columns[referenceValuesHeaderCell.ColumnIndex].Width = ((int)width) + 100;
 
                 referenceValuesColumnHeaderEditBox.Hide();
@@ -638,12 +644,15 @@ namespace ModelBuilder
                 values[2] = currentRow.Name;
 
                 for (index2 = 3; index2 < values.Length; index2++) {
-                    // A row without spectra shows "0" in every spectrum column.
+                    // A row without spectra shows "0" in every spectrum column, and a shorter row
+                    // in the columns past its end.
                     if (currentRow.Spectra == null)
                         values[index2] = "0";
                     else {
                         if (currentRow.Spectra.Length > (index2 - 3))
                             values[index2] = currentRow.Spectra[index2 - 3].ToString();
+                        else
+                            values[index2] = "0";
                     }
                 }
 
@@ -866,6 +875,7 @@ namespace ModelBuilder
                     rows[index].CreateCells(this.gridModelSpectra, values);
                 } 
             }
+            g.Dispose();
 
             this.gridModelSpectra.Rows.AddRange(rows);
             // Row headers are sized to the widest measured "Spectra for ..." label plus 40 px. The
@@ -1411,9 +1421,9 @@ namespace ModelBuilder
 	                                int firstPixel = currentModel.SpectraRangeRows[selectedCell.RowIndex].SpectraRanges[selectedCell.ColumnIndex].FirstPixel;
 	                                int lastPixel = currentModel.SpectraRangeRows[selectedCell.RowIndex].SpectraRanges[selectedCell.ColumnIndex].LastPixel;
 
-	                                // The highlight spans FirstPixel up to LastPixel, so the last
-	                                // pixel's own column is not shaded.
-	                                g.FillRectangle(new SolidBrush(rowHighlightColor), firstPixel * pixelStep, 0, (lastPixel - firstPixel) * pixelStep, height);
+	                                // The highlight spans FirstPixel through LastPixel, the last
+	                                // pixel's own column included.
+	                                g.FillRectangle(new SolidBrush(rowHighlightColor), firstPixel * pixelStep, 0, (lastPixel - firstPixel + 1) * pixelStep, height);
 	                            }
 	                        }
 	                    }
@@ -1577,10 +1587,8 @@ namespace ModelBuilder
 	                    }
 	                    else
 	                    {
-	                        // Min and max are taken as absolute values, so the range is only
-	                        // meaningful for non-negative reference values.
-	                        minValue = Math.Abs(referenceValues.Min());
-	                        maxValue = Math.Abs(referenceValues.Max());
+	                        minValue = referenceValues.Min();
+	                        maxValue = referenceValues.Max();
 	                        valueRange = maxValue - minValue;
 	                    }
 	                }
@@ -1691,7 +1699,11 @@ namespace ModelBuilder
             Bitmap spectraBitmap = new Bitmap(drawingWidth, imageHeight);
             Graphics g = Graphics.FromImage(spectraBitmap);
             g.Clear(Color.SlateGray);
+            g.Dispose();
+            if (picSpectraGraph.BackgroundImage != null)
+                picSpectraGraph.BackgroundImage.Dispose();
             picSpectraGraph.BackgroundImage = new Bitmap(spectraBitmap);
+            spectraBitmap.Dispose();
         }
 
 		/// <summary>
@@ -2120,10 +2132,9 @@ namespace ModelBuilder
             if (index > -1)
             {
                 gridReferenceValues.Columns.RemoveAt(index);
-                // The grid column is removed first. The model is then updated with the same index,
-                // which still matches the model's order, because both sides were aligned before
-                // the removal.
-                gridReferenceValues_RemoveColumnEvent(new Controls.CustomDataGridView.RemoveColumnArgs(index));
+                // The grid column is removed first. Grid column 0 is Specimen #, so grid column i
+                // is model column i - 1, as CustomDataGridView also passes it.
+                gridReferenceValues_RemoveColumnEvent(new Controls.CustomDataGridView.RemoveColumnArgs(index - 1));
             }
         }
 
@@ -2142,14 +2153,11 @@ namespace ModelBuilder
                 try
                 {
                     currentModel.KnownValueColumns.RemoveAt(_args.ColumnNumber);
-                    // The guard uses >= Count, so RemoveAt can still throw for an index equal to
-                    // Count. That throw is swallowed by the empty catch below, which leaves any
-                    // later removals undone.
-                    if (currentModel.SpectraRangeRows.Count >= _args.ColumnNumber)
+                    if (currentModel.SpectraRangeRows.Count > _args.ColumnNumber)
                     {
                         currentModel.SpectraRangeRows.RemoveAt(_args.ColumnNumber);
                     }
-                    if (gridModelSpectra.Rows.Count >= _args.ColumnNumber)
+                    if (gridModelSpectra.Rows.Count > _args.ColumnNumber)
                     {
                         gridModelSpectra.Rows.RemoveAt(_args.ColumnNumber);
                     }
@@ -2415,6 +2423,9 @@ namespace ModelBuilder
             // The old rows are kept so rows whose Tag holds their Guid can be reused, which keeps
             // their transform arrays.
             List<TrainingSetRow> rowsBeforeChange = new List<TrainingSetRow>(currentModel.TrainingSetRows);
+            // A reused row gets a new Spectra array below, so the old arrays are kept for the
+            // comparison.
+            List<float[]> spectraBeforeChange = rowsBeforeChange.Select(r => r.Spectra).ToList();
             currentModel.TrainingSetRows.Clear();
             foreach (DataGridViewRow row in gridTrainingSet.Rows)
             {
@@ -2472,8 +2483,8 @@ namespace ModelBuilder
                         {
                             newRow.Name = "";
                         }
-                        // Spectra is always reallocated, so the old values are only kept as
-                        // references in rowsBeforeChange for the comparison below.
+                        // Spectra is always reallocated, so the old values are only kept in
+                        // spectraBeforeChange for the comparison below.
                         newRow.Spectra = new float[currentModel.ModelWavelengths.Length + 2];
                         if (newRow != originalRow)
                         {
@@ -2499,7 +2510,7 @@ namespace ModelBuilder
 
                         // Grid columns 0–2 hold row metadata, so spectrum value k comes from cell
                         // k + 3. Blank or unparsable cells become 0.
-                        for (int i = 3; i < newRow.Spectra.Length; i++)
+                        for (int i = 3; i < currentModel.ModelWavelengths.Length + 3; i++)
                         {
                             object value = row.Cells[i].Value;
                             string temp = value == null ? "0" : value.ToString();
@@ -2533,14 +2544,14 @@ namespace ModelBuilder
                         trainingSetGridChanged = true;
                         break;
                     }
-                    if (before.Spectra.Length != after.Spectra.Length)
+                    if (spectraBeforeChange[i].Length != after.Spectra.Length)
                     {
                         trainingSetGridChanged = true;
                         break;
                     }
-                    for (int j = 0; j < before.Spectra.Length; j++)
+                    for (int j = 0; j < spectraBeforeChange[i].Length; j++)
                     {
-                        if (before.Spectra[j] != after.Spectra[j])
+                        if (spectraBeforeChange[i][j] != after.Spectra[j])
                         {
                             trainingSetGridChanged = true;
                             break;
@@ -2593,12 +2604,12 @@ namespace ModelBuilder
     
         private void ApplyReferenceValueGridChanges()
         {            
-            // The title-to-ID map is rebuilt on every apply. Duplicate column titles make Add
-            // throw.
+            // The title-to-ID map is rebuilt on every apply. Of duplicate column titles the last
+            // one is kept.
             previousIDs.Clear();
             foreach (KnownValueColumn col in currentModel.KnownValueColumns)
             {
-                previousIDs.Add(col.Title, col.ID);
+                previousIDs[col.Title] = col.ID;
             }
             foreach (DataGridViewColumn col in gridReferenceValues.Columns)
             {
@@ -2705,13 +2716,17 @@ namespace ModelBuilder
             // painted.
             picPreview.Visible = false;
             picPreview.Controls.Clear();
+            if (picPreview.BackgroundImage != null)
+                picPreview.BackgroundImage.Dispose();
             picPreview.BackgroundImage = null;
             picPreview.BackColor = Color.Black;
 
             // Font sizes are scaled by 96/DpiX so the preview keeps the same pixel size at any DPI
             // setting. For example, at 120 DPI the factor is 0.8, and the medium font becomes 16 *
             // 0.8 = 12.8.
-            float scalingFact = 96 / (picPreview.CreateGraphics().DpiX);
+            float scalingFact;
+            using (Graphics dpiGraphics = picPreview.CreateGraphics())
+                scalingFact = 96 / (dpiGraphics.DpiX);
             // The 3/4 factor turns a pixel height into points. For example, 15 px gives 11.25 pt
             // before DPI scaling.
             smallFont = new Font("Arial", 15 * scalingFact *3/4);
@@ -2723,6 +2738,7 @@ namespace ModelBuilder
             Bitmap tempBitmap = new Bitmap(400, 240);
             Graphics g = Graphics.FromImage(tempBitmap);
             g.Clear(Color.Black);
+            g.Dispose();
             picPreview.BackgroundImage = tempBitmap;
             picPreview.BackgroundImageLayout = ImageLayout.None;
 
@@ -3060,11 +3076,11 @@ namespace ModelBuilder
 
                     if (sr.Action == ScreenRule.ScreenRuleActionType.Beep)
                     {
-                        // Each beep rule owns one Beeps slot, indexed by its order among beep
-                        // rules. That is why the index written below is BeepCounter - 1.
-                        BeepCounter++;
+                        // Each beep owns one Beeps slot, indexed by its order among all beeps.
+                        // That is why the index written below is BeepCounter - 1.
                         for (int i = 0; i < ((ScreenRule.BeepAction)sr.ActionDetails).NumberOfBeeps; i++)
                         {
+                            BeepCounter++;
                             RuleActionString += "\t\t\tBeeps[" + (BeepCounter - 1) + "] = " + ((ScreenRule.BeepAction)sr.ActionDetails).BeepDuration + ";\r\n";
                         }
                     }
@@ -3083,7 +3099,8 @@ namespace ModelBuilder
                             // lets several hide rules reuse the name without a redeclaration
                             // error.
                             RuleActionString += "\t\tint elementNameIndex = Array.IndexOf(ElementName, \"" + ((ScreenRule.HideScreenElementAction)sr.ActionDetails).ElementToHide + "\");\r\n";
-                            RuleActionString += "\t\tHidden[elementNameIndex] = true;\r\n";
+                            // A target left out of the element arrays below is not found and needs no hiding.
+                            RuleActionString += "\t\tif (elementNameIndex >= 0) Hidden[elementNameIndex] = true;\r\n";
                             // For the preview only, the rule value is compared with the simulated
                             // Prediction1. A value that does not parse counts as 0.
                             double test = 0.0;
@@ -3095,10 +3112,10 @@ namespace ModelBuilder
                             {
                                 test = 0.0;
                             }
-                            // This step requires a SimulatedEnvironment whose Prediction1 parses
-                            // as a double whenever a hide rule has a target. Otherwise
-                            // Double.Parse or the null se throws.
-                            if (Double.Parse(se.Prediction1) < test)
+                            // This step requires a Prediction1 that parses as a double whenever a
+                            // hide rule has a target. Without a SimulatedEnvironment nothing is
+                            // left out.
+                            if (se != null && Double.Parse(se.Prediction1) < test)
                             {
                                 // A target listed here is left out of the generated element arrays
                                 // entirely, not just marked hidden.
@@ -3159,7 +3176,7 @@ namespace ModelBuilder
                             //read the rest of the element
                             if (let.GetType() == typeof(StaticTextLabel))
                             {
-                                Texts.Add("\"" + ((StaticTextLabel)let).Text + "\"");
+                                Texts.Add("\"" + ((StaticTextLabel)let).Text.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"");
                                 Lefts.Add(let.Location.X);
                                 Tops.Add(let.Location.Y);
                             }
@@ -3301,9 +3318,11 @@ namespace ModelBuilder
                                 int waveSeekIdx = formula.IndexOf(preWN);
                                 while (waveSeekIdx > -1)
                                 {
-                                    // Every "A[" must have a closing "]". Without one, IndexOf
-                                    // returns -1 and Substring throws.
+                                    // An "A[" without a closing "]" is left as it is, and the
+                                    // compiler reports it.
                                     int waveSeekpostIdx = formula.IndexOf(postWN, waveSeekIdx);
+                                    if (waveSeekpostIdx == -1)
+                                        break;
                                     string wave = formula.Substring(waveSeekIdx + preWN.Length, waveSeekpostIdx - (waveSeekIdx + preWN.Length));
                                     int waveNM = 0;
                                     if (Int32.TryParse(wave, out waveNM))
@@ -3587,9 +3606,9 @@ namespace ModelBuilder
                 else
                     oSB.Append("#" + row.SpecimenNumber + " - " + row.Name);
 
-                // Reference values are written only for rows whose specimen number has a
-                // known-value row; a specimen with none gets fewer columns than the header, and a
-                // duplicate specimen gets extra ones.
+                // Reference values are written for each known-value row with the row's specimen
+                // number; a specimen with none gets empty cells, and a duplicate specimen gets
+                // extra ones.
                 for(int i = 0; i < vals; i ++)
                 {
                     for (int j = 0; j < aModel.KnownValueRows.Count; j++)
@@ -3598,15 +3617,11 @@ namespace ModelBuilder
                             oSB.Append(", " + aModel.KnownValueRows[j].Values[i].ToString());
                     }
                 }
-                // The spectra loop repeats the same specimen match, so each spectrum value is
-                // written once per matching known-value row and zero times when there is none.
+                if (!aModel.KnownValueRows.Any(k => k.SpecimenNumber == row.SpecimenNumber))
+                    oSB.Append(string.Concat(Enumerable.Repeat(", ", vals)));
                 for (int i = 0; i < row.Spectra.Length; i++)
                 {
-                    for (int j = 0; j < aModel.KnownValueRows.Count; j++)
-                    {
-                        if (aModel.KnownValueRows[j].SpecimenNumber == row.SpecimenNumber)
-                            oSB.Append(", " + row.Spectra[i].ToString());
-                    }
+                    oSB.Append(", " + row.Spectra[i].ToString());
                 }
                 oSB.Append("\r\n");
             }
@@ -3652,109 +3667,112 @@ namespace ModelBuilder
             }
             catch { }
 
-            FileStream oFileStream = File.Create(aPath);
-            BinaryWriter oFileWriter = new BinaryWriter(oFileStream);
-
-            byte leadmodelByte = 3;
-            string modelCode = "";
-            string allowed = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789!@#$%^&*()_+-={}|[]\\:\";'<>? ./~` êçãáâéôõó";
-            // Characters outside the allowed set are dropped rather than replaced; a name made
-            // only of such characters is written with length zero.
-            foreach (char c in modelName)
+            // The file is closed even when writing fails, so the save can still read it.
+            using (FileStream oFileStream = File.Create(aPath))
             {
-                if (allowed.IndexOf(c) > -1)
-                    modelCode = modelCode + c;
-            }
+                BinaryWriter oFileWriter = new BinaryWriter(oFileStream);
 
-            // The name is limited to 20 characters before encoding, but the kept accented
-            // characters take two UTF-8 bytes each, so the written length byte can reach 40.
-            if (modelCode.Length > 20)
-                modelCode = modelCode.Substring(0, 20);
-
-            var modelNameBytes = Encoding.UTF8.GetBytes(modelCode);
-            // A byte cast; the build check caps reference values at 10, so the count fits.
-            byte columnCount = (byte)aModel.KnownValueColumns.Count;
-
-            oFileWriter.Write(leadmodelByte);
-
-            // Length-prefixed with a single byte, so any name or title over 255 UTF-8 bytes would
-            // have its length truncated by the cast and the file would no longer parse.
-            oFileWriter.Write((byte)modelNameBytes.Length);
-            oFileWriter.Write(modelNameBytes);
-
-            // Flag byte: 0 when no build results exist, 1 otherwise; only built models get the
-            // per-column section below.
-            if (results == null)
-                oFileWriter.Write((byte)0);
-            else
-                oFileWriter.Write((byte)1);
-
-            oFileWriter.Write(columnCount);
-
-            for (int q = 0; results != null && q < aModel.KnownValueColumns.Count; q++)
-            {
-                var refName = aModel.KnownValueColumns[q].Title;
-                var refNameBytes = Encoding.UTF8.GetBytes(refName);
-
-                oFileWriter.Write((byte)refNameBytes.Length);
-                oFileWriter.Write(refNameBytes);
-                // PCs[q] is 1-based; a column left at 0 (no user pick and no IsBest result) gives
-                // index -1 here and the export throws, which SaveModel swallows.
-                oFileWriter.Write((float)results[q][PCs[q] - 1].InterceptCoefficient);
-                // Wavelength count and component count are written as UInt16 values, so each must
-                // stay below 65536.
-                oFileWriter.Write((UInt16)results[q][PCs[q] - 1].Wavelengths.ToArray().Count());
-                oFileWriter.Write((UInt16)results[q][PCs[q] - 1].PrincipleComponents);
-
-                float[] wavelengths = results[q][PCs[q] - 1].Wavelengths.ToArray();
-
-                for (int i = 0; i < wavelengths.Count(); i++)
+                byte leadmodelByte = 3;
+                string modelCode = "";
+                string allowed = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789!@#$%^&*()_+-={}|[]\\:\";'<>? ./~` êçãáâéôõó";
+                // Characters outside the allowed set are dropped rather than replaced; a name made
+                // only of such characters is written with length zero.
+                foreach (char c in modelName)
                 {
-                    // Wavelengths are truncated to whole numbers by the UInt16 cast, e.g. 1450.7
-                    // is written as 1450.
-                    oFileWriter.Write((UInt16)wavelengths[i]);
-                    oFileWriter.Write((float)results[q][PCs[q] - 1].SpectraPixelMinimums[i]);
-                    oFileWriter.Write((float)results[q][PCs[q] - 1].SpectraPixelMaximums[i]);
-                    oFileWriter.Write((float)results[q][PCs[q] - 1].RegressionCoefficients[i]);
-                    oFileWriter.Write((float)results[q][PCs[q] - 1].RegressionCoefficientWeights[i]);
+                    if (allowed.IndexOf(c) > -1)
+                        modelCode = modelCode + c;
+                }
 
-                    // Per wavelength, one loading coefficient per component follows, so a record
-                    // holds 5 + PrincipleComponents values; with 4 components that is 9 values.
-                    for (int k = 0; k < results[q][PCs[q] - 1].PrincipleComponents; k++)
+                // The name is limited to 20 characters before encoding, but the kept accented
+                // characters take two UTF-8 bytes each, so the written length byte can reach 40.
+                if (modelCode.Length > 20)
+                    modelCode = modelCode.Substring(0, 20);
+
+                var modelNameBytes = Encoding.UTF8.GetBytes(modelCode);
+                // A byte cast; the build check caps reference values at 10, so the count fits.
+                byte columnCount = (byte)aModel.KnownValueColumns.Count;
+
+                oFileWriter.Write(leadmodelByte);
+
+                // Length-prefixed with a single byte, so any name or title over 255 UTF-8 bytes would
+                // have its length truncated by the cast and the file would no longer parse.
+                oFileWriter.Write((byte)modelNameBytes.Length);
+                oFileWriter.Write(modelNameBytes);
+
+                // Flag byte: 0 when no build results exist, 1 otherwise; only built models get the
+                // per-column section below.
+                if (results == null)
+                    oFileWriter.Write((byte)0);
+                else
+                    oFileWriter.Write((byte)1);
+
+                oFileWriter.Write(columnCount);
+
+                for (int q = 0; results != null && q < aModel.KnownValueColumns.Count; q++)
+                {
+                    var refName = aModel.KnownValueColumns[q].Title;
+                    var refNameBytes = Encoding.UTF8.GetBytes(refName);
+
+                    oFileWriter.Write((byte)refNameBytes.Length);
+                    oFileWriter.Write(refNameBytes);
+                    // PCs[q] is 1-based; a column left at 0 (no user pick and no IsBest result) gives
+                    // index -1 here and the export throws, which SaveModel swallows.
+                    oFileWriter.Write((float)results[q][PCs[q] - 1].InterceptCoefficient);
+                    // Wavelength count and component count are written as UInt16 values, so each must
+                    // stay below 65536.
+                    oFileWriter.Write((UInt16)results[q][PCs[q] - 1].Wavelengths.ToArray().Count());
+                    oFileWriter.Write((UInt16)results[q][PCs[q] - 1].PrincipleComponents);
+
+                    float[] wavelengths = results[q][PCs[q] - 1].Wavelengths.ToArray();
+
+                    for (int i = 0; i < wavelengths.Count(); i++)
                     {
-                        oFileWriter.Write((float)(results[q][PCs[q] - 1].PrincipleComponentRegressionCoefficients[k][i]));
+                        // Wavelengths are truncated to whole numbers by the UInt16 cast, e.g. 1450.7
+                        // is written as 1450.
+                        oFileWriter.Write((UInt16)wavelengths[i]);
+                        oFileWriter.Write((float)results[q][PCs[q] - 1].SpectraPixelMinimums[i]);
+                        oFileWriter.Write((float)results[q][PCs[q] - 1].SpectraPixelMaximums[i]);
+                        oFileWriter.Write((float)results[q][PCs[q] - 1].RegressionCoefficients[i]);
+                        oFileWriter.Write((float)results[q][PCs[q] - 1].RegressionCoefficientWeights[i]);
+
+                        // Per wavelength, one loading coefficient per component follows, so a record
+                        // holds 5 + PrincipleComponents values; with 4 components that is 9 values.
+                        for (int k = 0; k < results[q][PCs[q] - 1].PrincipleComponents; k++)
+                        {
+                            oFileWriter.Write((float)(results[q][PCs[q] - 1].PrincipleComponentRegressionCoefficients[k][i]));
+                        }
+                    }
+
+                    // The point count comes from the shared fixed spectra matrix for this column, so
+                    // ReferenceValues, PredictedValues and CVPredictedValues must hold at least that
+                    // many entries or the write throws partway through the file.
+                    oFileWriter.Write((UInt16)NIPALSUtils.fixedNiplsSpectraMatrix[q].Rows);
+
+                    // write three floats per row, reference, prediction, and cross validated prediction
+                    for (int i = 0; i < NIPALSUtils.fixedNiplsSpectraMatrix[q].Rows; i++)
+                    {
+                        oFileWriter.Write((float)results[q][PCs[q] - 1].ReferenceValues[i]);
+                        oFileWriter.Write((float)results[q][PCs[q] - 1].PredictedValues[i]);
+                        oFileWriter.Write((float)results[q][PCs[q] - 1].CVPredictedValues[i]);
+                    }
+
+                    //write final spectra matrix
+                    for (int i = 0; i < NIPALSUtils.fixedNiplsSpectraMatrix[q].Rows; i++)
+                    {
+                        // Each spectra row is written with as many floats as this column's wavelength
+                        // count, so the matrix must have at least that many columns; the reader relies
+                        // on the same count written above.
+                        for (int k = 0; k < wavelengths.Count(); k++)
+                        {
+                            oFileWriter.Write((float)NIPALSUtils.fixedNiplsSpectraMatrix[q][i, k]);
+                        }
                     }
                 }
 
-                // The point count comes from the shared fixed spectra matrix for this column, so
-                // ReferenceValues, PredictedValues and CVPredictedValues must hold at least that
-                // many entries or the write throws partway through the file.
-                oFileWriter.Write((UInt16)NIPALSUtils.fixedNiplsSpectraMatrix[q].Rows);
-
-                // write three floats per row, reference, prediction, and cross validated prediction
-                for (int i = 0; i < NIPALSUtils.fixedNiplsSpectraMatrix[q].Rows; i++)
-                {
-                    oFileWriter.Write((float)results[q][PCs[q] - 1].ReferenceValues[i]);
-                    oFileWriter.Write((float)results[q][PCs[q] - 1].PredictedValues[i]);
-                    oFileWriter.Write((float)results[q][PCs[q] - 1].CVPredictedValues[i]);
-                }
-
-                //write final spectra matrix
-                for (int i = 0; i < NIPALSUtils.fixedNiplsSpectraMatrix[q].Rows; i++)
-                {
-                    // Each spectra row is written with as many floats as this column's wavelength
-                    // count, so the matrix must have at least that many columns; the reader relies
-                    // on the same count written above.
-                    for (int k = 0; k < wavelengths.Count(); k++)
-                    {
-                        oFileWriter.Write((float)NIPALSUtils.fixedNiplsSpectraMatrix[q][i, k]);
-                    }
-                }
+                oFileWriter.Flush();
+                oFileStream.Flush();
+                oFileStream.Close();
             }
-
-            oFileWriter.Flush();
-            oFileStream.Flush();
-            oFileStream.Close();
         }
 
         private void Export(F750ModelFileData aModel, string aPath, string modelName)
@@ -4039,6 +4057,7 @@ namespace ModelBuilder
                 }
 
                 F750ModelFileData.Save(currentFileName, currentModel, outputLogPath, sourceFile);
+                File.Delete(outputLogPath);
 
                 ret = true;
             }
@@ -4703,6 +4722,7 @@ namespace ModelBuilder
 
                 //calculate default suggested R2s from the hunt results
                 currentModel.DefaultSuggestSpectraR2s.Clear();
+                currentModel.SelectedSuggestSpectraR2s.Clear();
                 for (int i = 0; i < currentModel.huntingResults.Length; i++)
                 {
                     double min = 0.0, max = 0.0, diff = 0.0, selected = 0.0;
@@ -5138,9 +5158,11 @@ namespace ModelBuilder
             }
             chartPredictionError.ChartAreas[0].AxisX.Maximum = aReferenceValues.Max() * 1.1;
             // The Y range covers all three value sets so that no prediction falls outside the
-            // plot, with a 1% margin.
-            chartPredictionError.ChartAreas[0].AxisY.Minimum = Math.Min(Math.Min(aPredictionValues.Min(), aCVPredictionValues.Min()), aReferenceValues.Min()) * 0.99;
-            chartPredictionError.ChartAreas[0].AxisY.Maximum = Math.Max(Math.Max(aPredictionValues.Max(), aCVPredictionValues.Max()), aReferenceValues.Max()) * 1.01;
+            // plot, with a 1% margin on either side, also for negative values.
+            double yMinimum = Math.Min(Math.Min(aPredictionValues.Min(), aCVPredictionValues.Min()), aReferenceValues.Min());
+            double yMaximum = Math.Max(Math.Max(aPredictionValues.Max(), aCVPredictionValues.Max()), aReferenceValues.Max());
+            chartPredictionError.ChartAreas[0].AxisY.Minimum = yMinimum - Math.Abs(yMinimum) * 0.01;
+            chartPredictionError.ChartAreas[0].AxisY.Maximum = yMaximum + Math.Abs(yMaximum) * 0.01;
         }
 
         private void SetupRootMeanSquareErrorGraph(float[] aRMSEC_PCs, float[] aRMSECV_PCs, int aSelectedPC, float[] aCVPRESS, float[] aPRESS)
@@ -5267,7 +5289,8 @@ namespace ModelBuilder
             chartModelLinearity.ChartAreas[0].AxisX.LabelStyle.Format = "##.##";
             for (var index = 0; index < aRMSEC_PCs.Length; index++)
             {
-                userSelection.Points.AddXY(index + 1, Math.Max(aRMSECV_PCs.Max(), aRMSEC_PCs.Max())*1.2);
+                // The selection column fills the fixed 0..1 axis.
+                userSelection.Points.AddXY(index + 1, 1);
 
                 // R² is clamped to 0.01..0.99 so every point stays inside the fixed 0..1 axis. For
                 // example, 1.0 plots as 0.99 and a negative cross-validation R² plots as 0.01.
@@ -5361,12 +5384,12 @@ namespace ModelBuilder
 
             for (var index = 0; index < aRMSEC_PCs.Length; index++)
             {
-                // The error is clamped to 0.001..0.999, so a zero error cannot divide by zero. For
+                // The error is kept at 0.001 or more, so a zero error cannot divide by zero. For
                 // example, SD 2.0 and SE 0.5 give 4.0, while SE 0 gives 2000.
-                rmsecSeries.Points.AddXY(index + 1, sTRefValues/Math.Max(Math.Min((double) results[cboAnalysisReferenceValues.SelectedIndex][index].StandardError, 0.999), 0.001));
+                rmsecSeries.Points.AddXY(index + 1, sTRefValues/Math.Max((double) results[cboAnalysisReferenceValues.SelectedIndex][index].StandardError, 0.001));
                 if (rmsecSeries.Points[index].YValues[0] > maxRPD)
                     maxRPD = (float) rmsecSeries.Points[index].YValues[0];
-                rmsecvSeries.Points.AddXY(index + 1, sTRefValues / Math.Max(Math.Min((double) results[cboAnalysisReferenceValues.SelectedIndex][index].CVStandardError, 0.999), 0.001));
+                rmsecvSeries.Points.AddXY(index + 1, sTRefValues / Math.Max((double) results[cboAnalysisReferenceValues.SelectedIndex][index].CVStandardError, 0.001));
                 if (rmsecvSeries.Points[index].YValues[0] > maxRPD)
                     maxRPD = (float)rmsecvSeries.Points[index].YValues[0];
             }
@@ -5401,7 +5424,7 @@ namespace ModelBuilder
                     chartRPD.Series[1].Points[index].MarkerSize = 10;
                     chartRPD.Series[2].Points[index].MarkerSize = 10;
                     chartRPD.Series[0].Points[index].Color = Color.FromArgb(128, SystemColors.Highlight);
-                    // The label shows the plotted, clamped ratio rather than a recomputed one.
+                    // The label shows the plotted ratio rather than a recomputed one.
                     chartRPD.Series[1].Points[index].Label = chartRPD.Series[1].Points[index].YValues[0].ToString("F2");
                     chartRPD.Series[1].Points[index].Font = new Font(
                         chartRPD.Series[1].Points[index].Font.FontFamily, 8, FontStyle.Bold);
@@ -5579,7 +5602,7 @@ namespace ModelBuilder
             {
                 // The X value of a point is its 1-based PC number, so point index i stands for PC
                 // i + 1. This is why the loop below compares against userSelectedPC - 1.
-                int userSelectedPC = (int)((Chart)sender).Series[0].Points[result.PointIndex].XValue;
+                int userSelectedPC = (int)((Chart)sender).Series[0].Points[result2.PointIndex].XValue;
 
                 // The count comes from Series[0], but Series[1] and Series[2] are indexed the same
                 // way, so all three series must hold the same number of points.
@@ -5850,8 +5873,7 @@ namespace ModelBuilder
             HitTestResult result = chartPredictionError.HitTest(e.X, e.Y, ChartElementType.DataPoint);
             HitTestResult result2 = chartPredictionError.HitTest(e.X, e.Y);
 
-            // The index check uses the general hit test, but the specimen lookup below uses the
-            // point index from the DataPoint hit test.
+            // The general hit test also finds a point from its label, so its index is used.
             if ((result2 != null) && (result2.PointIndex != -1))
             {
                 // The check is for Control alone. Ctrl+Shift or any other combination counts as a
@@ -5868,7 +5890,7 @@ namespace ModelBuilder
                 bool first = false;
                 // The chart points must be in the same order as the SpecimenIDs of the first
                 // result entry.
-                int specimenID = results[cboAnalysisReferenceValues.SelectedIndex][0].SpecimenIDs[result.PointIndex];
+                int specimenID = results[cboAnalysisReferenceValues.SelectedIndex][0].SpecimenIDs[result2.PointIndex];
 
                 // Every training row with this specimen number is selected, not just the first
                 // match.
@@ -6182,7 +6204,7 @@ namespace ModelBuilder
                         {
                             if (results[j][i1 - 1].IsBest)
                             {
-                                userPCs[j] = i1 - 1;
+                                userPCs[j] = i1;
                             }
                             i1++;
                         }
@@ -6196,11 +6218,11 @@ namespace ModelBuilder
                     if (i == result.PointIndex)
                     {
                         // userPCs is turned into an index into results. A stored 3 reads index 2.
-                        // Values of 0 or below are raised to 1, so index 0 is never read here.
+                        // A count of 0 (no pick and no best result) reads index 0.
                         int useNumPCs = userPCs[this.cboAnalysisReferenceValues.SelectedIndex] - 1;
-                        if (useNumPCs <= 0)
+                        if (useNumPCs < 0)
                         {
-                            useNumPCs = 1;
+                            useNumPCs = 0;
                         }
                         this.chartWavelengthInfluence.Series[0].Points[i].Label =
                                 this.chartWavelengthInfluence.Series[0].Points[i].YValues[0].ToString("F2") + "% @ " +
@@ -6447,119 +6469,126 @@ namespace ModelBuilder
                 this.Enabled = false;
                 this.UseWaitCursor = true;
 
-                bool isDERFile = false;
-                // The .f750dat match ignores case.
-                if (System.IO.Path.GetExtension(importTrainingSetDialog.FileName).Equals(".f750dat", StringComparison.InvariantCultureIgnoreCase))
+                // The form is enabled again even when the import fails.
+                try
                 {
-                    isDERFile = true;
-                }
-
-                //Wait for file to come unlocked
-                while (FileUtils.IsFileLocked(new FileInfo(importTrainingSetDialog.FileName)))
-                {
-                    if (MessageBox.Show("The specified file is currently locked by another app or process.", "Error importing training set", MessageBoxButtons.RetryCancel) == DialogResult.Cancel)
+                    bool isDERFile = false;
+                    // The .f750dat match ignores case.
+                    if (System.IO.Path.GetExtension(importTrainingSetDialog.FileName).Equals(".f750dat", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        // The form is disabled by now, so it has to be re-enabled before
-                        // returning.
-                        this.Enabled = true;
-                        this.UseWaitCursor = false;
-                        return;
+                        isDERFile = true;
                     }
-                }
 
-                UpdateModelWithUI();
-                bool bOverWrite = false;
-                bool bIncrementSamples = false;
-                int startingSampleNumber=0;
-                // A row count of 1 is treated as an empty training set, and the import proceeds
-                // without asking.
-                if (gridTrainingSet.Rows.Count > 1)
-                {
-                    bOverWrite = MessageBox.Show("Would you like to overwrite the existing training set?", this.Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes;
-                    if (bOverWrite == false)
+                    //Wait for file to come unlocked
+                    while (FileUtils.IsFileLocked(new FileInfo(importTrainingSetDialog.FileName)))
                     {
-                        bIncrementSamples = MessageBox.Show("Would you like to increment specimen numbers automatically?", this.Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes;
-                        if (bIncrementSamples)
+                        if (MessageBox.Show("The specified file is currently locked by another app or process.", "Error importing training set", MessageBoxButtons.RetryCancel) == DialogResult.Cancel)
                         {
-                            foreach (DataGridViewRow row in this.gridTrainingSet.Rows)
+                            // The form is disabled by now, so it has to be re-enabled before
+                            // returning.
+                            this.Enabled = true;
+                            this.UseWaitCursor = false;
+                            return;
+                        }
+                    }
+
+                    UpdateModelWithUI();
+                    bool bOverWrite = false;
+                    bool bIncrementSamples = false;
+                    int startingSampleNumber=0;
+                    // A row count of 1 is treated as an empty training set, and the import proceeds
+                    // without asking.
+                    if (gridTrainingSet.Rows.Count > 1)
+                    {
+                        bOverWrite = MessageBox.Show("Would you like to overwrite the existing training set?", this.Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes;
+                        if (bOverWrite == false)
+                        {
+                            bIncrementSamples = MessageBox.Show("Would you like to increment specimen numbers automatically?", this.Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes;
+                            if (bIncrementSamples)
                             {
-                                try
+                                foreach (DataGridViewRow row in this.gridTrainingSet.Rows)
                                 {
-                                    // This finds the highest numeric specimen number. Cells that
-                                    // are null, not strings or not integers are skipped by the
-                                    // catch, and the result stays 0 if none parse.
-                                    if (int.Parse((String)(row.Cells[SPECIMEN_NO].Value)) > startingSampleNumber)
+                                    try
                                     {
-                                        startingSampleNumber = int.Parse((String)(row.Cells[SPECIMEN_NO].Value));
+                                        // This finds the highest numeric specimen number. Cells that
+                                        // are null, not strings or not integers are skipped by the
+                                        // catch, and the result stays 0 if none parse.
+                                        if (int.Parse((String)(row.Cells[SPECIMEN_NO].Value)) > startingSampleNumber)
+                                        {
+                                            startingSampleNumber = int.Parse((String)(row.Cells[SPECIMEN_NO].Value));
+                                        }
                                     }
-                                }
-                                catch (Exception)
-                                {
-                                    //Just skip it
+                                    catch (Exception)
+                                    {
+                                        //Just skip it
+                                    }
                                 }
                             }
                         }
                     }
-                }
 
-                bool numRecordsExceedsAppMax = false;
-                int transform = 0;
-                // 0, 1 and 2 stand for absorbance, first and second derivative. With only Custom
-                // or nothing checked, 0 is passed.
-                if (mnuTransformABS.Checked)
-                {
-                    transform = 0;
-                }
-                else if (mnuTransform1DA.Checked)
-                {
-                    transform = 1;
-                }
-                else if (mnuTransform2DA.Checked)
-                {
-                    transform = 2;
-                }
-
-                //Check to see if its a TS file we are attempting to open
-                if (Path.GetExtension(importTrainingSetDialog.FileName).Equals(".f750ts"))
-                {
-                    int newVersion = -1;
-                    FileStream testFile = File.OpenRead(importTrainingSetDialog.FileName);
-                    // The first byte is read as the format version. An empty file gives -1 and
-                    // takes the older path.
-                    newVersion = testFile.ReadByte();
-                    testFile.Close();
-
-                    //This is the new TS file format, just import it directly
-                    if (newVersion >= 3)
+                    bool numRecordsExceedsAppMax = false;
+                    int transform = 0;
+                    // 0, 1 and 2 stand for absorbance, first and second derivative. With only Custom
+                    // or nothing checked, 0 is passed.
+                    if (mnuTransformABS.Checked)
                     {
-                        currentModel.ImportTrainingSetV2(aType, isDERFile, importTrainingSetDialog.FileNames, bOverWrite, numRecordsExceedsAppMax, transform, startingSampleNumber);
+                        transform = 0;
+                    }
+                    else if (mnuTransform1DA.Checked)
+                    {
+                        transform = 1;
+                    }
+                    else if (mnuTransform2DA.Checked)
+                    {
+                        transform = 2;
+                    }
+
+                    //Check to see if its a TS file we are attempting to open
+                    if (Path.GetExtension(importTrainingSetDialog.FileName).Equals(".f750ts", StringComparison.InvariantCultureIgnoreCase))
+                    {
+                        int newVersion = -1;
+                        FileStream testFile = File.OpenRead(importTrainingSetDialog.FileName);
+                        // The first byte is read as the format version. An empty file gives -1 and
+                        // takes the older path.
+                        newVersion = testFile.ReadByte();
+                        testFile.Close();
+
+                        //This is the new TS file format, just import it directly
+                        if (newVersion >= 3)
+                        {
+                            currentModel.ImportTrainingSetV2(aType, isDERFile, importTrainingSetDialog.FileNames, bOverWrite, numRecordsExceedsAppMax, transform, startingSampleNumber);
+                        }
+                        else
+                        {
+                            int emptyRecords = 0;
+
+                            emptyRecords = this.currentModel.GetEmptyTrainingSetRowCount(importTrainingSetDialog.FileName);
+
+                            if (emptyRecords > 0)
+                            {
+                                // numRecordsExceedsAppMax carries the answer about excluding empty
+                                // records. On every other path it is passed as false.
+                                numRecordsExceedsAppMax = MessageBox.Show(emptyRecords + " empty records were found in this training set.  Would you like to exclude these empty records?", this.Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes;
+                            }
+
+                            currentModel.ImportTrainingSet(importTrainingSetDialog.FileName, bOverWrite, numRecordsExceedsAppMax, transform, startingSampleNumber);
+                        }
                     }
                     else
                     {
-                        int emptyRecords = 0;
-
-                        emptyRecords = this.currentModel.GetEmptyTrainingSetRowCount(importTrainingSetDialog.FileName);
-
-                        if (emptyRecords > 0)
-                        {
-                            // numRecordsExceedsAppMax carries the answer about excluding empty
-                            // records. On every other path it is passed as false.
-                            numRecordsExceedsAppMax = MessageBox.Show(emptyRecords + " empty records were found in this training set.  Would you like to exclude these empty records?", this.Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes;
-                        }
-
-                        currentModel.ImportTrainingSet(importTrainingSetDialog.FileName, bOverWrite, numRecordsExceedsAppMax, transform, startingSampleNumber);
+                        currentModel.ImportTrainingSetV2(aType, isDERFile, importTrainingSetDialog.FileNames, bOverWrite, numRecordsExceedsAppMax, transform, startingSampleNumber);
                     }
+
+                    UpdateUIWithModel();
+
+                    tcModel.SelectedTab = tpTrainingSet;
                 }
-                else
+                finally
                 {
-                    currentModel.ImportTrainingSetV2(aType, isDERFile, importTrainingSetDialog.FileNames, bOverWrite, numRecordsExceedsAppMax, transform, startingSampleNumber);
+                    this.Enabled = true;
+                    this.UseWaitCursor = false;
                 }
-
-                UpdateUIWithModel();
-
-                tcModel.SelectedTab = tpTrainingSet;
-                this.Enabled = true;
-                this.UseWaitCursor = false;
             }
         }
 
@@ -6822,7 +6851,7 @@ namespace ModelBuilder
                 }
                 catch
                 {
-                    flag3 = true;
+                    flag3 = false;
                 }
                 this.currentModel.TransformMacroEnabled = flag3;
                 if (flag3)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
+using System.Linq;
 
 using System.ComponentModel;
 using System.Drawing;
@@ -68,7 +69,9 @@ namespace ModelBuilder.Controls
              
                 newCol.SortMode = DataGridViewColumnSortMode.NotSortable; // Prevent sorting  
 
-                float w = (float)this.CreateGraphics().MeasureString(newCol.HeaderText, DefaultCellStyle.Font).Width;
+                float w;
+                using (Graphics g = this.CreateGraphics())
+                    w = (float)g.MeasureString(newCol.HeaderText, DefaultCellStyle.Font).Width;
                 // Width is the measured header text plus 100 pixels.
                 newCol.Width = (int)w + 100;
 
@@ -320,8 +323,8 @@ namespace ModelBuilder.Controls
 
             bool lAddEmptyLine = false;
             // A first line with more than 200 cells whose cell 200 contains "nm" is treated as a
-            // header row and dropped. This leaves key 0 missing, and the later clipboardValue[0]
-            // lookup then throws.
+            // header row and dropped. This leaves key 0 missing, so the first remaining line is
+            // looked up below.
             if (clipboardValue[0].Keys.Count > 200)
             {
                 if (clipboardValue[0][200].ToString().Contains("nm"))
@@ -359,7 +362,7 @@ namespace ModelBuilder.Controls
             bool lFirstCellEmpty = false;
             // An empty top-left cell in a training-set paste means a leading label column, so
             // every row is shifted one column left.
-            if (aControl.Name.Equals("gridTrainingSet") && clipboardValue[0][0].Trim().Length == 0)
+            if (aControl.Name.Equals("gridTrainingSet") && clipboardValue.Values.First()[0].Trim().Length == 0)
                 lFirstCellEmpty = true;
 
             if (lFirstCellEmpty)
@@ -498,9 +501,9 @@ namespace ModelBuilder.Controls
         {
             Dictionary<int, Dictionary<int, string>> clipboardValues = new Dictionary<int, Dictionary<int, string>>();
 
-            // Splits on CR only; a leading LF on each line is removed later per cell. Empty lines
-            // are skipped, so row keys can have gaps.
-            string[] lines = clipboardValue.Split(new char[] { '\r' }, StringSplitOptions.RemoveEmptyEntries);
+            // Splits on CR, LF or both; any LF left is removed later per cell. Empty lines are
+            // skipped, so row keys can have gaps.
+            string[] lines = clipboardValue.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
 
             for (int i = 0; i <= lines.Length - 1; i++)
             {

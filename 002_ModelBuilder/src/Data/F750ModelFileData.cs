@@ -317,6 +317,7 @@ namespace ModelBuilder.Data
             // above.
             temp = 1;
             tempIndex = 1;
+            int recordOffset = offset;
             foreach (byte[] bytesArray in bytesList)
             {
 
@@ -347,7 +348,7 @@ namespace ModelBuilder.Data
                 {
 
                     // Picks the header start inside the record; when neither test holds, offset
-                    // keeps whatever value it had before.
+                    // stays at the records' offset in the file.
                     if (bytesArray[0] == 0)
                     {
                         offset = 1;
@@ -431,8 +432,8 @@ namespace ModelBuilder.Data
 
                     TrainingSetRows.Add(tempRow);
                 }
-                // Moves offset past a full record for each loop, empty or not.
-                offset += lengthOfTrainingSetRecord;
+                // Every record is its own array, so the next one starts from the same offset.
+                offset = recordOffset;
             }
 
         }
@@ -570,9 +571,9 @@ namespace ModelBuilder.Data
                 float[] rowValues = new float[lineValues.Count() - 1];
                 for (int i = 0; i < rowValues.Length; i++)
                 {
-                    // TryParse uses the current culture, so decimal separators follow the machine
-                    // settings.
-                    float.TryParse(lineValues[i + 1], out rowValues[i]);
+                    // Commas separate the fields, so decimals always use a point, whatever the
+                    // machine's settings.
+                    float.TryParse(lineValues[i + 1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out rowValues[i]);
                 }
 
                 KnownValueRows.Add(new KnownValueRow(this, rowValues, counter));
@@ -724,11 +725,11 @@ namespace ModelBuilder.Data
                 {
                     aRow.AbsorbanceSpectra = aRow.Spectra;
                 }
-                else if (aRow.FirstDerivativeSpectra == null)
+                if (aRow.FirstDerivativeSpectra == null)
                 {
                     aRow.FirstDerivativeSpectra = aRow.Spectra;
                 }
-                else if (aRow.SecondDerivativeSpectra == null)
+                if (aRow.SecondDerivativeSpectra == null)
                 {
                     aRow.SecondDerivativeSpectra = aRow.Spectra;
                 }

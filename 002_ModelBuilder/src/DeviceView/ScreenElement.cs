@@ -18,7 +18,7 @@ namespace ModelBuilder.DeviceView
         public static bool isAlphaNumeric(string strToCheck)
         {
             System.Text.RegularExpressions.Regex objAlphaNumericPattern =
-            new System.Text.RegularExpressions.Regex("^[a-zA-Z][a-zA-Z0-9_.]+\\s?$");
+            new System.Text.RegularExpressions.Regex("^[a-zA-Z][a-zA-Z0-9_.]*\\s?$");
             return objAlphaNumericPattern.IsMatch(strToCheck);
         }
         [System.ComponentModel.Description("The name of this screen element.")]
@@ -38,9 +38,9 @@ namespace ModelBuilder.DeviceView
                     bool exists = false;
                     foreach (ScreenElement feature in Program.MainForm.currentModel.ScreenElements)
                     {
-                        // The comparison ignores case and includes this element itself, so typing
-                        // its current name again is rejected as a duplicate.
-                        if (feature.Name.ToLower() == value.ToLower())
+                        // The comparison ignores case and skips this element itself, so its own
+                        // name may be typed again or recased.
+                        if (feature != this && feature.Name.ToLower() == value.ToLower())
                         {
                             exists = true;
                         }

@@ -92,7 +92,7 @@ namespace ModelBuilder.Utils {
         }
 
         private static double[] MultipleDoubleArrays(double[,] values) {
-            double[] result = new double[values.Length];
+            double[] result = new double[values.GetLength(0)];
             for (int i = 0; i < result.Length; i++) {
                 result[i] = values[i, 0] * values[0, i];
             }

@@ -69,9 +69,9 @@ namespace ModelBuilder.Utils {
                     Cancel = false;
                     throw new Exception("User cancelled!");
                 }
-                // Progress is pcs / (aMaxPCs - aMinPCs). With the defaults 1 and 13, pcs 6 reports
-                // 0.5 and the last count, 12, reports 1.0.
-                OnProgressChanged("Processing " + aReferenceValueTitle + " for " + (pcs) + " Principle Components...", (((float)pcs) / ((float)(aMaxPCs - aMinPCs))));
+                // Progress is (pcs - aMinPCs + 1) / (aMaxPCs - aMinPCs). With the defaults 1 and 13,
+                // pcs 6 reports 0.5 and the last count, 12, reports 1.0.
+                OnProgressChanged("Processing " + aReferenceValueTitle + " for " + (pcs) + " Principle Components...", (((float)(pcs - aMinPCs + 1)) / ((float)(aMaxPCs - aMinPCs))));
             }
 
             //next find the best value for Goodness of Fit
@@ -208,7 +208,7 @@ namespace ModelBuilder.Utils {
                 // StandardError. PRESS sums squared residuals here and is turned into a mean
                 // further down.
                 tstList.Add((float)Math.Abs(aReferenceValues[i] - sum));
-                result.IndividualRMSEC[i] = (float)Math.Sqrt(Math.Abs(aReferenceValues[i] - sum));
+                result.IndividualRMSEC[i] = (float)Math.Abs(aReferenceValues[i] - sum);
                 result.PRESS += (float)Math.Pow(Math.Abs(aReferenceValues[i] - sum), 2);
                 result.PredictedValues[i] = (float)sum;
                 result.ReferenceValues[i] = (float)aReferenceValues[i];
@@ -275,7 +275,7 @@ namespace ModelBuilder.Utils {
                 DoubleVector testVector = plsNipals.Predict(newMatrix);
                 for (int i = 0; i < cvSubsets[k].Length; i++) {
                     result.CVPredictedValues[cvSubsets[k][i]] = (float)testVector[i];
-                    result.IndividualRMSECV[cvSubsets[k][i]] = (float)Math.Abs(Math.Sqrt(aReferenceValues[cvSubsets[k][i]] - testVector[i]));
+                    result.IndividualRMSECV[cvSubsets[k][i]] = (float)Math.Abs(aReferenceValues[cvSubsets[k][i]] - testVector[i]);
                     tstList.Add((float)Math.Abs(aReferenceValues[cvSubsets[k][i]] - testVector[i]));
                     totalSum += Math.Pow(Math.Abs(aReferenceValues[cvSubsets[k][i]] - testVector[i]), 2);
                 }

@@ -161,15 +161,17 @@ namespace ModelBuilder.Utils
                         {
                             throw new Exception("Error building model");
                         }
-                        float worstRMSECV = nipalsResultsIV.IndividualRMSECV.Min();
+                        float worstRMSECV = nipalsResultsIV.IndividualRMSECV.Max();
 
+                        // The index counts only the rows left in the model, so it is looked up among
+                        // those.
                         int worstSpecimen = Array.IndexOf(nipalsResultsIV.IndividualRMSECV.ToArray(), worstRMSECV);
 
                         wavelengthHuntResults.Add(new WavelengthHuntResults(aPixel: currentModel.ModelWavelengths[i],
                                                                           aR2: nipalsResultsIV.GoodnessOfFit,
                                                                           aRMSEC: nipalsResultsIV.RMSEC,
                                                                           aRMSECV: nipalsResultsIV.RMSECV,
-                                                                          aWorstSpecimen: currentModel.TrainingSetRows[worstSpecimen].SpecimenNumber));
+                                                                          aWorstSpecimen: currentModel.TrainingSetRows.Where(r => r.Exclude == false).ElementAt(worstSpecimen).SpecimenNumber));
                     }
                     catch (Exception)
                     {

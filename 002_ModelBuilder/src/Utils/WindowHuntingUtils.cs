@@ -11,7 +11,8 @@ namespace ModelBuilder.Utils {
         /// </summary>
         public static NIPALSResults ExecuteNIPALS(DoubleMatrix aSourceData, DoubleVector aReferenceValues, int aMinPCs = 1, int aMaxPCs = 13) {
             PLS1NipalsAlgorithm algNipals = new PLS1NipalsAlgorithm();
-            PLS1CrossValidation cvNipals = new PLS1CrossValidation(algNipals, new LeaveOneOutSubsets());
+            // Cross-validation fits its own algorithm object, so algNipals keeps the full-data fit.
+            PLS1CrossValidation cvNipals = new PLS1CrossValidation(new PLS1NipalsAlgorithm(), new LeaveOneOutSubsets());
 
             int bestPCs = -1;
             double bestRMSECV = double.MaxValue;
@@ -59,15 +60,14 @@ namespace ModelBuilder.Utils {
                 }
                 sum += interceptCoefficient;
 
-                // This is the square root of the absolute residual, not of its square. A residual
-                // of -4 stores 2.
-                result.IndividualRMSEC[i] = (float)Math.Sqrt(Math.Abs(aReferenceValues[i] - sum));
+                // The root of the squared residual, its magnitude: a residual of -4 stores 4.
+                result.IndividualRMSEC[i] = (float)Math.Abs(aReferenceValues[i] - sum);
                 result.PredictedValues[i] = (float)sum;
                 result.ReferenceValues[i] = (float)aReferenceValues[i];
             }
 
-            // Cross-validation runs again at bestPCs, so that Results and Calculator reflect the
-            // chosen count rather than the last count the loop tried.
+            // Cross-validation runs again at bestPCs, so that Results reflect the chosen count
+            // rather than the last count the loop tried.
             cvNipals.DoCrossValidation(aSourceData, aReferenceValues, bestPCs);
             result.IndividualRMSECV = new float[cvNipals.Results.Length];
             for (int i = 0; i < cvNipals.Results.Length; i++) {
@@ -75,7 +75,19 @@ namespace ModelBuilder.Utils {
                 for (int col = 0; col < aSourceData.Cols; col++) {
                     sample[0, col] = aSourceData[i, col];
                 }
-                DoubleVector prediction = cvNipals.Calculator.Predict(sample);
+                // Row i is predicted by a model fitted on every other row, as in its fold.
+                DoubleMatrix trainX = new DoubleMatrix(aSourceData.Rows - 1, aSourceData.Cols);
+                DoubleVector trainY = new DoubleVector(aSourceData.Rows - 1);
+                for (int row = 0, t = 0; row < aSourceData.Rows; row++) {
+                    if (row == i) continue;
+                    for (int col = 0; col < aSourceData.Cols; col++) {
+                        trainX[t, col] = aSourceData[row, col];
+                    }
+                    trainY[t++] = aReferenceValues[row];
+                }
+                PLS1 foldNipals = new PLS1(new PLS1NipalsAlgorithm());
+                foldNipals.Calculate(trainX, trainY, bestPCs);
+                DoubleVector prediction = foldNipals.Predict(sample);
                 result.CVPredictedValues[i] = (float)prediction[0];
                 // Row i of the data is paired with Results[i], so the two must line up one to one.
                 PLS1CrossValidationResult cvResult = cvNipals.Results[i];
