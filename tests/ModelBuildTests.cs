@@ -272,6 +272,7 @@ namespace Tests
             App.Call(form, "SetupPredictionErrorGraph", new[] { -2f, 1f }, new[] { -2.5f, 1f }, new[] { -1f, 2f });
             Axis errorAxis = App.Get<Chart>(form, "chartPredictionError").ChartAreas[0].AxisY;
             Assert.True(errorAxis.Minimum < -2.5 && errorAxis.Maximum > 2, errorAxis.Minimum + " " + errorAxis.Maximum);
+            Assert.True(App.Get<Chart>(form, "chartPredictionError").ChartAreas[0].AxisX.Minimum < -1);
 
             // Picking 3 components in the list redraws with that count and exports it.
             graphs.SelectedIndex = 4;

@@ -92,6 +92,10 @@ namespace Tests
             CustomDataGridView grid = App.Get<CustomDataGridView>(form, "gridTrainingSet");
             Assert.Equal(13 + 1, grid.Rows.Count);
             Assert.Equal("No reference value exists for this specimen", grid.Rows[3].ErrorText);
+
+            // A measurement file that cannot be read adds no row.
+            form.currentModel.ImportTrainingSetV2(ExportDataUtils.ExportType.AbsorbanceSpectra, true, new[] { Path.Combine(folder, "missing.f750dat") }, false, false, 0, 0);
+            Assert.Equal(13, form.currentModel.TrainingSetRows.Count);
         }
 
         [Fact]

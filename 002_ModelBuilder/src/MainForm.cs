@@ -5147,16 +5147,16 @@ namespace ModelBuilder
             chartPredictionError.Series.Add(seriesCVPrediction);
             chartPredictionError.Series.Add(seriesReferenceValues);
     
-            //setup the graph axies.
-            chartPredictionError.ChartAreas[0].AxisX.Minimum = aReferenceValues.Min() * 0.9;
-            // A zero minimum reference gives 0 * 0.9 = 0, so the axis is pushed to -1 and the
+            //setup the graph axies, with a 10% margin on either side, also for negative values.
+            chartPredictionError.ChartAreas[0].AxisX.Minimum = aReferenceValues.Min() - Math.Abs(aReferenceValues.Min()) * 0.1;
+            // A zero minimum reference gives 0, so the axis is pushed to -1 and the
             // offset of 1 starts the interval labels back at 0.
             if (chartPredictionError.ChartAreas[0].AxisX.Minimum == 0)
             {
                 chartPredictionError.ChartAreas[0].AxisX.Minimum = -1;
                 chartPredictionError.ChartAreas[0].AxisX.IntervalOffset = 1;
             }
-            chartPredictionError.ChartAreas[0].AxisX.Maximum = aReferenceValues.Max() * 1.1;
+            chartPredictionError.ChartAreas[0].AxisX.Maximum = aReferenceValues.Max() + Math.Abs(aReferenceValues.Max()) * 0.1;
             // The Y range covers all three value sets so that no prediction falls outside the
             // plot, with a 1% margin on either side, also for negative values.
             double yMinimum = Math.Min(Math.Min(aPredictionValues.Min(), aCVPredictionValues.Min()), aReferenceValues.Min());

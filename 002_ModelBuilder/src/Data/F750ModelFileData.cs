@@ -469,7 +469,10 @@ namespace ModelBuilder.Data
             for (int i = 0; i < aFiles.Length; i++)          
                 foreach (Measurement lMeasurement in ExportDataUtils.getMeasurements(aFiles[i], aMeasurement))
                 {
-                    
+                    // A measurement file that could not be loaded comes back as null and is skipped.
+                    if (lMeasurement == null)
+                        continue;
+
                     TrainingSetRow aTSRow = new TrainingSetRow();
 
                     if (aMeasurement)
