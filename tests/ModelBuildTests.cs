@@ -174,6 +174,7 @@ namespace Tests
             restFit.Calculate(rest, restY, 1);
             Assert.Equal(full.RegressionVector[0], fit.RegressionCoefficients[0], 6);
             Assert.Equal(restFit.Predict(new DoubleVector(new[] { x[0, 0] })), fit.CVPredictedValues[0], 4);
+            Assert.Equal(Math.Abs(y[0] - fit.PredictedValues[0]), fit.IndividualRMSEC[0], 5);
 
             // A hunt with no positive R² leaves the slider disabled.
             form.currentModel.huntingResults = new[] { hunt[0].Select(r => new SearchSpectra.WavelengthHuntResults(r.Pixel, -1, -1, -1, -1)).ToList() };

@@ -2715,6 +2715,9 @@ namespace ModelBuilder
             // The preview is hidden while its labels are rebuilt, so partial states are not
             // painted.
             picPreview.Visible = false;
+            // The old labels are disposed, which also takes them off the preview.
+            foreach (Control oldLabel in picPreview.Controls.Cast<Control>().ToList())
+                oldLabel.Dispose();
             picPreview.Controls.Clear();
             if (picPreview.BackgroundImage != null)
                 picPreview.BackgroundImage.Dispose();
@@ -2729,6 +2732,10 @@ namespace ModelBuilder
                 scalingFact = 96 / (dpiGraphics.DpiX);
             // The 3/4 factor turns a pixel height into points. For example, 15 px gives 11.25 pt
             // before DPI scaling.
+            // No label uses the old fonts any more.
+            smallFont.Dispose();
+            mediumFont.Dispose();
+            largeFont.Dispose();
             smallFont = new Font("Arial", 15 * scalingFact *3/4);
             mediumFont = new Font("Arial", 16 * scalingFact);
             largeFont = new Font("Arial", 71 * scalingFact *3/4);
