@@ -167,9 +167,11 @@ namespace DeviceDataLibrary
                         // With no files the header alone is written, in the layout of version 0.
                         int fileVersion = selectedItems.Count == 0 ? 0 : MeasurementDataUtils.DetectVersion(Path.Combine(selectedItems[0].Text, selectedItems[0].SubItems[0].Text));
                         // Versions 10 to 127 are rejected, and the output file has already been
-                        // created by this point. Versions of 128 and above pass this check.
+                        // created by this point, so it is closed first. Versions of 128 and above
+                        // pass this check.
                         if (fileVersion>9 && fileVersion<128)
                         {
+                            outputCSV.Close();
                             throw new Exception("Invalid file version!  Upgrade required.");
                         }
                         // Only files before version 9 have Sample and Lot columns. The row writer
