@@ -120,7 +120,7 @@ namespace Tests
             Assert.Equal("N/A", lines[2].Split(',')[5]);
 
             string summary = Path.Combine(folder, "summary.csv");
-            File.WriteAllLines(summary, Enumerable.Repeat("stale", 5));
+            File.WriteAllLines(summary, Enumerable.Repeat("stale", 100));
             MeasurementDataUtils.Export(summary, -2, new[] { a });
             lines = ReadCsv(summary);
             Assert.Equal(2, lines.Length);
