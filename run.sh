@@ -2,7 +2,7 @@
 # Builds what is needed and starts Model Builder under Mono; where there is no display: xvfb-run -a ./run.sh
 set -euo pipefail
 cd "$(dirname "$0")"
-dotnet build 002_ModelBuilder/ModelBuilder.csproj -nologo -v q
+dotnet build ModelBuilder/ModelBuilder.csproj -nologo -v q
 export PATH="$PWD/stubs/cmd:$PATH"
-cd 002_ModelBuilder/bin/Debug/net48
+cd ModelBuilder/bin/Debug/net48
 exec mono ModelBuilder.exe "$@"
