@@ -30,17 +30,17 @@ namespace DeviceDataLibrary
         /// Convenience form that exports only the selected list items and uses the default 3-unit
         /// absorbance bins.
         /// </summary>
-        public static bool ExportData(ExportDataUtils.ExportType aType, bool aSupporessUI, string aOutputFilename, string aDefaultOutputFolder, SaveFileDialog aDialog, ListView aFilesListView, bool aInterpolateRaw)
+        public static bool ExportData(ExportType aType, bool aSuppressUI, string aOutputFilename, string aDefaultOutputFolder, SaveFileDialog aDialog, ListView aFilesListView, bool aInterpolateRaw)
         {
-            return ExportDataEx(aType, aSupporessUI, aOutputFilename, aDefaultOutputFolder, aDialog, aFilesListView, false, false, 0, aInterpolateRaw);
+            return ExportDataEx(aType, aSuppressUI, aOutputFilename, aDefaultOutputFolder, aDialog, aFilesListView, false, false, 0, aInterpolateRaw);
         }
 
         /// <summary>
-        /// Writes one CSV for the list items. With aSupporessUI set, no dialog or message box is
+        /// Writes one CSV for the list items. With aSuppressUI set, no dialog or message box is
         /// shown for choosing the file or offering to open it, but per-file load errors still raise
         /// a message box. Returns false only when the user cancels the save dialog.
         /// </summary>
-        public static bool ExportDataEx(ExportDataUtils.ExportType aType, bool aSupporessUI, string aOutputFilename, string aDefaultOutputFolder, SaveFileDialog aDialog, ListView aFilesListView, bool aIncludeAllItems, bool aUseCustomBinSize, int aCustomBinSize, bool aInterpolateRaw)
+        public static bool ExportDataEx(ExportType aType, bool aSuppressUI, string aOutputFilename, string aDefaultOutputFolder, SaveFileDialog aDialog, ListView aFilesListView, bool aIncludeAllItems, bool aUseCustomBinSize, int aCustomBinSize, bool aInterpolateRaw)
         {
             bool cancelled = false;
             if (!cancelled)
@@ -49,7 +49,7 @@ namespace DeviceDataLibrary
                 string outputFilename = "";
                 // Without UI the caller's name is used as given, or joined to the default folder
                 // when one is supplied.
-                if (aSupporessUI)
+                if (aSuppressUI)
                 {
                     if (aDefaultOutputFolder == null)
                     {
@@ -83,12 +83,12 @@ namespace DeviceDataLibrary
                     StreamWriter outputCSV = new StreamWriter(outputStream);
 
                     //write the header column names
-                    if (aType == ExportDataUtils.ExportType.RawDiagnosticData)
+                    if (aType == ExportType.RawDiagnosticData)
                     {
                         outputCSV.Write("Filename, ");
                         // Raw diagnostic files are read as exactly 256 pixels, which matches the
                         // 256 values written per row below.
-                        for (int i = 0; i < 256; i++)
+                        for (int i = 0; i < MeasurementDataUtils.SPECTROMETER_PIXEL_COUNT; i++)
                         {
                             outputCSV.Write("Pixel " + i.ToString() + ", ");
                         }
@@ -217,15 +217,15 @@ namespace DeviceDataLibrary
                         string extension = Path.GetExtension(filename).ToLower();
                         if (extension.Contains("raw"))
                         {
-                            if (aType == ExportDataUtils.ExportType.RawDiagnosticData)
+                            if (aType == ExportType.RawDiagnosticData)
                             {
                                 FileStream input = File.OpenRead(filename);
                                 outputCSV.Write(filename + ", ");
-                                for (int i = 0; i < 256; i++)
+                                for (int i = 0; i < MeasurementDataUtils.SPECTROMETER_PIXEL_COUNT; i++)
                                 {
                                     // Each pixel is a 4-byte float, so a full row reads 1024
                                     // bytes.
-                                    byte[] buffer = new byte[4];
+                                    byte[] buffer = new byte[sizeof(float)];
                                     input.Read(buffer, 0, buffer.Length);
                                     float val = BitConverter.ToSingle(buffer, 0);
                                     outputCSV.Write(val + ", ");
@@ -559,7 +559,7 @@ namespace DeviceDataLibrary
                                         if (aUseCustomBinSize)
                                         {
                                             float[] interpolatedReflectance = new float[400];
-                                            float[] absorbance = new float[256];
+                                            float[] absorbance = new float[MeasurementDataUtils.SPECTROMETER_PIXEL_COUNT];
                                             // Absorbance is log10(1/R). For example, R = 0.1 gives
                                             // 1 and R = 0.01 gives 2. A reflectance of zero or
                                             // less would have no logarithm, so 0 is written for
@@ -636,7 +636,7 @@ namespace DeviceDataLibrary
                     outputCSV.Flush();
                     outputCSV.Close();
 
-                    if (!aSupporessUI)
+                    if (!aSuppressUI)
                     {
                         if (MessageBox.Show("Process complete.  Would you like to open the created files?", "F750 Data Viewer", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                         {

@@ -9,7 +9,7 @@ namespace DeviceDataLibrary
 {
     public class MeasurementDataUtils
     {
-        private const UInt16 SPECTROMETER_PIXEL_COUNT = 256;
+        internal const UInt16 SPECTROMETER_PIXEL_COUNT = 256;
 
         private static float C0 = 0;
         private static float C1 = 0;
@@ -529,10 +529,10 @@ namespace DeviceDataLibrary
                     for (int i = 0; i < lMeasurement.ModelPredictionCount; i++)
                     {
                         //Model Name
-                        int lModelLength2 = fs.ReadByte();
-                        byte[] lModelName2 = new byte[lModelLength2];
-                        fs.Read(lModelName2, 0, lModelLength2);
-                        lMeasurement.ModelPredictionNames[i] = new string(Encoding.ASCII.GetChars(lModelName2));
+                        int lPredictionNameLength = fs.ReadByte();
+                        byte[] lPredictionName = new byte[lPredictionNameLength];
+                        fs.Read(lPredictionName, 0, lPredictionNameLength);
+                        lMeasurement.ModelPredictionNames[i] = new string(Encoding.ASCII.GetChars(lPredictionName));
 
                         byte[] lPredictionData = new byte[sizeof(float)];
                         fs.Read(lPredictionData, 0, sizeof(float));
@@ -602,10 +602,10 @@ namespace DeviceDataLibrary
                     for (int i = 0; i < lMeasurement.ModelPredictionCount; i++)
                     {
                         //Model Name
-                        int lModelLength2 = fs.ReadByte();
-                        byte[] lModelName2 = new byte[lModelLength2];
-                        fs.Read(lModelName2, 0, lModelLength2);
-                        lMeasurement.ModelPredictionNames[i] = new string(Encoding.ASCII.GetChars(lModelName2));
+                        int lPredictionNameLength = fs.ReadByte();
+                        byte[] lPredictionName = new byte[lPredictionNameLength];
+                        fs.Read(lPredictionName, 0, lPredictionNameLength);
+                        lMeasurement.ModelPredictionNames[i] = new string(Encoding.ASCII.GetChars(lPredictionName));
 
                         byte[] lPredictionData = new byte[sizeof(float)];
                         fs.Read(lPredictionData, 0, sizeof(float));
@@ -1190,7 +1190,7 @@ namespace DeviceDataLibrary
                     fs.Seek(SPECTROMETER_PIXEL_COUNT * sizeof(float) * 5, SeekOrigin.Current);
 
                     //skip the four interpolated spectra, as LoadMeasurement reads them
-                    fs.Seek(4 * interpolatedWavelengths.Length * 4, SeekOrigin.Current);
+                    fs.Seek(4 * interpolatedWavelengths.Length * sizeof(float), SeekOrigin.Current);
 
                     //Prediction Types
                     int lModelCount = fs.ReadByte();
@@ -1200,10 +1200,10 @@ namespace DeviceDataLibrary
                     {
                         try
                         {
-                            int lModelNameLength2 = fs.ReadByte();
-                            byte[] lModelName2 = new byte[lModelNameLength2];
-                            fs.Read(lModelName2, 0, lModelNameLength2);
-                            streamWriter.Write(Encoding.ASCII.GetChars(lModelName2));
+                            int lPredictionNameLength = fs.ReadByte();
+                            byte[] lPredictionName = new byte[lPredictionNameLength];
+                            fs.Read(lPredictionName, 0, lPredictionNameLength);
+                            streamWriter.Write(Encoding.ASCII.GetChars(lPredictionName));
                             streamWriter.Write(",");
 
                             byte[] lPredictions = new byte[sizeof(float)];
@@ -1415,14 +1415,14 @@ namespace DeviceDataLibrary
                         //Skip through the raw data
                         fs.Seek(SPECTROMETER_PIXEL_COUNT * sizeof(float) * 5, SeekOrigin.Current);
                         //Skip the interpolated spectra
-                        fs.Seek(4 * interpolatedWavelengths.Length, SeekOrigin.Current);
+                        fs.Seek(sizeof(float) * interpolatedWavelengths.Length, SeekOrigin.Current);
                     }
                     else if (aSpectraToSave == (int)ScanTypes.Interpolated1stDerivativeAbsorbanceSpectra)
                     {
                         //Skip through the raw data
                         fs.Seek(SPECTROMETER_PIXEL_COUNT * sizeof(float) * 5, SeekOrigin.Current);
                         //Skip the interpolated spectra
-                        fs.Seek(4 * interpolatedWavelengths.Length * 2, SeekOrigin.Current);
+                        fs.Seek(sizeof(float) * interpolatedWavelengths.Length * 2, SeekOrigin.Current);
                     }
                     else
                     {
