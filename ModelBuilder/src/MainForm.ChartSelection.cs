@@ -22,13 +22,13 @@ namespace ModelBuilder
             ((Chart)sender).Focus();
 
             HitTestResult result = ((Chart)sender).HitTest(e.X, e.Y, ChartElementType.DataPoint);
-            HitTestResult result2 = ((Chart)sender).HitTest(e.X, e.Y);
+            HitTestResult elementResult = ((Chart)sender).HitTest(e.X, e.Y);
 
-            if ((result2 != null) && (result2.PointIndex != -1))
+            if ((elementResult != null) && (elementResult.PointIndex != -1))
             {
                 // The X value of a point is its 1-based PC number, so point index i stands for PC
                 // i + 1. This is why the loop below compares against userSelectedPC - 1.
-                int userSelectedPC = (int)((Chart)sender).Series[0].Points[result2.PointIndex].XValue;
+                int userSelectedPC = (int)((Chart)sender).Series[0].Points[elementResult.PointIndex].XValue;
 
                 // The count comes from Series[0], but Series[1] and Series[2] are indexed the same
                 // way, so all three series must hold the same number of points.
@@ -71,7 +71,7 @@ namespace ModelBuilder
         private void chartPCGraphsCommon_MouseMove(object sender, MouseEventArgs e)
         {
             HitTestResult result = ((Chart)sender).HitTest(e.X, e.Y, ChartElementType.DataPoint);
-            HitTestResult result2 = ((Chart)sender).HitTest(e.X, e.Y);
+            HitTestResult elementResult = ((Chart)sender).HitTest(e.X, e.Y);
             int best = -1;
 
             // Entry i - 1 of the result list must describe PC i. If several entries are flagged
@@ -91,7 +91,7 @@ namespace ModelBuilder
             }
 
             // The pointer is over a chart element that has a point index.
-            if ((result2 != null) && (result2.PointIndex != -1) && (result2.ChartElementType != ChartElementType.Nothing))
+            if ((elementResult != null) && (elementResult.PointIndex != -1) && (elementResult.ChartElementType != ChartElementType.Nothing))
             {
                 ((Chart)sender).Series[0].SmartLabelStyle.IsMarkerOverlappingAllowed = true;
                 ((Chart)sender).Series[1].SmartLabelStyle.IsMarkerOverlappingAllowed = false;
@@ -297,10 +297,10 @@ namespace ModelBuilder
         private void chartPredictionError_MouseClick(object sender, MouseEventArgs e)
         {
             HitTestResult result = chartPredictionError.HitTest(e.X, e.Y, ChartElementType.DataPoint);
-            HitTestResult result2 = chartPredictionError.HitTest(e.X, e.Y);
+            HitTestResult elementResult = chartPredictionError.HitTest(e.X, e.Y);
 
             // The general hit test also finds a point from its label, so its index is used.
-            if ((result2 != null) && (result2.PointIndex != -1))
+            if ((elementResult != null) && (elementResult.PointIndex != -1))
             {
                 // The check is for Control alone. Ctrl+Shift or any other combination counts as a
                 // plain click and replaces the selection.
@@ -316,7 +316,7 @@ namespace ModelBuilder
                 bool first = false;
                 // The chart points must be in the same order as the SpecimenIDs of the first
                 // result entry.
-                int specimenID = results[cboAnalysisReferenceValues.SelectedIndex][0].SpecimenIDs[result2.PointIndex];
+                int specimenID = results[cboAnalysisReferenceValues.SelectedIndex][0].SpecimenIDs[elementResult.PointIndex];
 
                 // Every training row with this specimen number is selected, not just the first
                 // match.

@@ -141,7 +141,7 @@ namespace ModelBuilder
             graphMenuStrip.Opening += graphMenuStrip_Opening;
             copyReCoData = CopyMenu(out mnuCopyReCoData, mnuCopyReCoData_Click);
             copyPCData = CopyMenu(out copyPCsToClipboard, copyPCsToClipboard_Click);
-            copyPredictionErrorMenu = CopyMenu(out menuCopyPredicitionErrorToClipboard, menuCopyPredicitionErrorToClipboard_Click);
+            copyPredictionErrorMenu = CopyMenu(out menuCopyPredictionErrorToClipboard, menuCopyPredictionErrorToClipboard_Click);
             copyScoresData = CopyMenu(out mnuCopyScoresData, mnuCopyScoresData_Click);
             copyWavelengthInfluence = CopyMenu(out toolStripMenuItem1, mnuWavelengthInfluenceContext_Click);
 

@@ -28,65 +28,63 @@ namespace ModelBuilder
                         return;
                     }
                 }
-                string[] strArray = System.IO.File.ReadAllLines(importReferenceValuesDialog.FileName);
+                string[] lines = System.IO.File.ReadAllLines(importReferenceValuesDialog.FileName);
                 bool hasHeaderRow = false;
                 bool hasInvalidFormat = false;
                 // At least two lines are needed, either a header plus one row or two data rows.
-                if (strArray.Count<string>() < 2)
+                if (lines.Length < 2)
                 {
                     hasInvalidFormat = true;
                 }
                 else
                 {
-                    List<int> source = new List<int>();
-                    foreach (string str in strArray)
+                    List<int> fieldCounts = new List<int>();
+                    foreach (string line in lines)
                     {
-                        source.Add(str.Split(new char[] { ',' }).Length);
+                        fieldCounts.Add(line.Split(new char[] { ',' }).Length);
                     }
                     // Every line must split into the same number of comma-separated fields. For
                     // example, "1, 3.1, 5.6" gives 3 but a blank line gives 1, so a blank line
                     // rejects the file. Quoted commas are not treated specially.
-                    hasInvalidFormat = source.Distinct<int>().Count<int>() != 1;
+                    hasInvalidFormat = fieldCounts.Distinct().Count() != 1;
                 }
                 if (!hasInvalidFormat)
                 {
-                    float num;
-                    string[] all = new string[0];
-                    num = 0f;
-                    int num4 = 0;
+                    float value;
+                    string[] all;
+                    int nonNumericHeaderFields = 0;
                     // The first line is taken as a header if any of its fields fails to parse as a
                     // float, as "Specimen #" would. Surrounding spaces such as " 3.1" still parse.
-                    all = strArray[0].Split(new char[] { ',' });
+                    all = lines[0].Split(new char[] { ',' });
                     for (int j = 0; j < all.Length; j++)
                     {
-                        if (!float.TryParse(all[j], out num))
+                        if (!float.TryParse(all[j], out value))
                         {
-                            num4++;
+                            nonNumericHeaderFields++;
                         }
                     }
-                    hasHeaderRow = num4 > 0;
-                    int num2 = 0;
-                    int num5 = 0;
+                    hasHeaderRow = nonNumericHeaderFields > 0;
+                    int lineIndex = 0;
+                    int nonNumericLines = 0;
                     // Counts the data lines that have at least one non-numeric field. A detected
                     // header line is skipped.
-                    foreach (string str5 in strArray)
+                    foreach (string line in lines)
                     {
-                        if ((num2 != 0) || !hasHeaderRow)
+                        if ((lineIndex != 0) || !hasHeaderRow)
                         {
-                            all = str5.Split(new char[] { ',' });
-                            num = 0f;
+                            all = line.Split(new char[] { ',' });
                             for (int k = 0; k < all.Length; k++)
                             {
-                                if (!float.TryParse(all[k], out num))
+                                if (!float.TryParse(all[k], out value))
                                 {
-                                    num5++;
+                                    nonNumericLines++;
                                     break;
                                 }
                             }
                         }
-                        num2++;
+                        lineIndex++;
                     }
-                    if ((strArray.Count<string>() - (hasHeaderRow ? 1 : 0) - num5) == 0)
+                    if ((lines.Length - (hasHeaderRow ? 1 : 0) - nonNumericLines) == 0)
                     {
                         hasInvalidFormat = true;
                     }
@@ -180,14 +178,14 @@ namespace ModelBuilder
             }
             else
             {
-                bool flag3;
+                bool transformWorks;
                 try
                 {
                     // Provisional value, overwritten below with the result of the compile and
                     // trial run.
                     this.currentModel.TransformMacroEnabled = true;
-                    flag3 = this.CompileModelCode();
-                    if (flag3)
+                    transformWorks = this.CompileModelCode();
+                    if (transformWorks)
                     {
                         // Trial run on a ramp 0..307, passed as all three inputs, before any row
                         // is touched. The length 308 matches the spectra arrays built below.
@@ -196,15 +194,15 @@ namespace ModelBuilder
                         {
                             y[i] = i;
                         }
-                        flag3 = Utils.AssemblyUtils.ExceuteTransform(CompilerUtils.resultingDLL, 0x11d, y, y, y);
+                        transformWorks = Utils.AssemblyUtils.ExecuteTransform(CompilerUtils.resultingDLL, 285, y, y, y);
                     }
                 }
                 catch
                 {
-                    flag3 = false;
+                    transformWorks = false;
                 }
-                this.currentModel.TransformMacroEnabled = flag3;
-                if (flag3)
+                this.currentModel.TransformMacroEnabled = transformWorks;
+                if (transformWorks)
                 {
                     // Each row's inputs are cloned so the transform works on copies of the stored
                     // arrays. A missing spectrum is replaced with 308 zeros.
@@ -237,7 +235,7 @@ namespace ModelBuilder
                         {
                             second = (float[])row.SecondDerivativeSpectra.Clone();
                         }
-                        if (Utils.AssemblyUtils.ExceuteTransform(CompilerUtils.resultingDLL, 0x11d, absorbance, first, second))
+                        if (Utils.AssemblyUtils.ExecuteTransform(CompilerUtils.resultingDLL, 285, absorbance, first, second))
                         {
                             // The result is read immediately after this row's call.
                             row.Spectra = Utils.AssemblyUtils.TransformResults;
@@ -350,12 +348,12 @@ namespace ModelBuilder
             // Width of the widest item text in the combo's font, plus 10 pixels of padding. An
             // empty list gives 10.
             int width = 0;
-            foreach (object obj2 in myCombo.Items)
+            foreach (object item in myCombo.Items)
             {
-                int num = TextRenderer.MeasureText(obj2.ToString(), myCombo.Font).Width;
-                if (num > width)
+                int itemWidth = TextRenderer.MeasureText(item.ToString(), myCombo.Font).Width;
+                if (itemWidth > width)
                 {
-                    width = num;
+                    width = itemWidth;
                 }
             }
             return (width + 10);
@@ -645,7 +643,7 @@ namespace ModelBuilder
             Clipboard.SetText(strCSV);
         }
 
-        private void menuCopyPredicitionErrorToClipboard_Click(object sender, EventArgs e)
+        private void menuCopyPredictionErrorToClipboard_Click(object sender, EventArgs e)
         {
             string strCSV = "Specimen #, Title, Reference Value, Prediction, Cross Validation Prediction\r\n";
             for (int ii = 0; ii < PredictionErrorGraphReferenceValues.Length; ii++)

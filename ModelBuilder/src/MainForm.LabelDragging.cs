@@ -33,24 +33,24 @@ namespace ModelBuilder
 
             if (((DeviceView.Label)pgScreenElements.SelectedObject).Alignment == ModelBuilder.DeviceView.AlignmentType.Right)
             {
-                toLoc.X += ((TransparentLabel)(object)actcontrol).Width;
+                toLoc.X += ((TransparentLabel)actcontrol).Width;
             }
-            ((TransparentLabel)(object)actcontrol).BorderStyle = BorderStyle.None;
+            ((TransparentLabel)actcontrol).BorderStyle = BorderStyle.None;
             ((DeviceView.Label)pgScreenElements.SelectedObject).Location = toLoc;
-            ((DeviceView.Label)(object)currentModel.ScreenElements[lstScreenElements.SelectedIndex]).Location =toLoc;
-            ((TransparentLabel)(object)actcontrol).IsMoving = false;
+            ((DeviceView.Label)currentModel.ScreenElements[lstScreenElements.SelectedIndex]).Location =toLoc;
+            ((TransparentLabel)actcontrol).IsMoving = false;
 
             if (((DeviceView.Label)pgScreenElements.SelectedObject).FontSize == DeviceView.FontType.Large)
             {
-                ((TransparentLabel)(object)actcontrol).SendToBack();
+                ((TransparentLabel)actcontrol).SendToBack();
             }
             else
             {
-                ((TransparentLabel)(object)actcontrol).BringToFront();
+                ((TransparentLabel)actcontrol).BringToFront();
             }
             
-            ((TransparentLabel)(object)actcontrol).Invalidate();
-            ((TransparentLabel)(object)actcontrol).Refresh();
+            ((TransparentLabel)actcontrol).Invalidate();
+            ((TransparentLabel)actcontrol).Refresh();
             pgScreenElements.Refresh();
             actcontrol = null; 
             this.Cursor = Cursors.Default;
@@ -86,8 +86,8 @@ namespace ModelBuilder
                 else
                 {  
                     preloc = e.Location;
-                    ((TransparentLabel)(object)actcontrol).BringToFront();
-                    ((TransparentLabel)(object)actcontrol).IsMoving = true;
+                    ((TransparentLabel)actcontrol).BringToFront();
+                    ((TransparentLabel)actcontrol).IsMoving = true;
                     this.Cursor = Cursors.Default;
                 }
                 
@@ -101,7 +101,7 @@ namespace ModelBuilder
             if (actcontrol == null) return;
 
             // Only the label grabbed in MouseDown follows the mouse.
-            if ((Object)actcontrol != sender) return;
+            if (actcontrol != sender) return;
 
             Point from = actcontrol.Location;
             // e.Location is relative to the label, which moves with each step, so subtracting the

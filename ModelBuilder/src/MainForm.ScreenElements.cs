@@ -27,21 +27,21 @@ public partial class MainForm : Form
         private void chartScores_MouseMove(object sender, MouseEventArgs e)
         {
             HitTestResult result = chartScores.HitTest(e.X, e.Y, ChartElementType.DataPoint);
-            HitTestResult result1 = chartScores.HitTest(e.X, e.Y);
+            HitTestResult elementResult = chartScores.HitTest(e.X, e.Y);
             // Hovering an element of any other series returns early and leaves the current labels
             // as they are.
-            if ((result1.Series != null))
+            if ((elementResult.Series != null))
             {
-                if (!result1.Series.Name.StartsWith("Specimen Scores for Principle Components"))
+                if (!elementResult.Series.Name.StartsWith("Specimen Scores for Principle Components"))
                 {
                     return;
                 }
             }
 
-            // result1 matches any chart element and result only data points, and labelling needs
+            // elementResult matches any chart element and result only data points, and labelling needs
             // both. A series with an empty name counts as no hit.
-            if (result1 != null && result1.PointIndex != -1 && result1.Series != null && result.Series != null
-                && result1.Series.Name.Length > 0)
+            if (elementResult != null && elementResult.PointIndex != -1 && elementResult.Series != null && result.Series != null
+                && elementResult.Series.Name.Length > 0)
             {
                 this.chartScores.Series[0].SmartLabelStyle.IsMarkerOverlappingAllowed = false;
 
@@ -283,10 +283,10 @@ public partial class MainForm : Form
         private void chartWavelengthInfluence_MouseMove(object sender, MouseEventArgs e)
         {
             HitTestResult result = chartWavelengthInfluence.HitTest(e.X, e.Y, ChartElementType.DataPoint);
-            HitTestResult result1 = chartWavelengthInfluence.HitTest(e.X, e.Y);
+            HitTestResult elementResult = chartWavelengthInfluence.HitTest(e.X, e.Y);
             chartPixel = -1;
 
-            if (result1 != null && result1.PointIndex != -1 && result1.ChartElementType != ChartElementType.Nothing)
+            if (elementResult != null && elementResult.PointIndex != -1 && elementResult.ChartElementType != ChartElementType.Nothing)
             {
                 this.chartWavelengthInfluence.Series[0].SmartLabelStyle.IsMarkerOverlappingAllowed = false;
                 int[] userPCs=new int[cboAnalysisReferenceValues.Items .Count ];
@@ -301,15 +301,15 @@ public partial class MainForm : Form
                     else
                     {
 
-                        int i1 = 1;
+                        int pc = 1;
                         int max = (results[j].Max(x => x.PrincipleComponents));
-                        while (i1 <= max)
+                        while (pc <= max)
                         {
-                            if (results[j][i1 - 1].IsBest)
+                            if (results[j][pc - 1].IsBest)
                             {
-                                userPCs[j] = i1;
+                                userPCs[j] = pc;
                             }
-                            i1++;
+                            pc++;
                         }
                     }
                 }

@@ -152,7 +152,7 @@ namespace ModelBuilder
         private ContextMenuStrip copyPCData;
         private ToolStripMenuItem copyPCsToClipboard;
         private ContextMenuStrip copyPredictionErrorMenu;
-        private ToolStripMenuItem menuCopyPredicitionErrorToClipboard;
+        private ToolStripMenuItem menuCopyPredictionErrorToClipboard;
         private Chart chartModelLinearity;
         private Chart chartExplainedVariance;
         private ToolStripMenuItem mnuClearSelection;

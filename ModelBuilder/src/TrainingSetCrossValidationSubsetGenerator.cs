@@ -9,7 +9,7 @@ namespace ModelBuilder
     [Serializable]
     public class TrainingSetCrossValidationSubsetGenerator : ICrossValidationSubsets, ICloneable
     {
-        private CenterSpace.NMath.Stats.Subset[] TestingSet;
+        private Subset[] TestingSet;
         /// <summary>
         /// Each distinct specimen ID becomes one held-out group of row positions, e.g. IDs
         /// {7,3,7,5} give rows {0,2}, {1} and {3}. Empty input gives no groups.
@@ -21,26 +21,26 @@ namespace ModelBuilder
 
             foreach (int uniqueSpecimenID in uniqueSpecimenIDs)
             {
-                List<int> indices_per_unique_specimenID = new List<int>();
+                List<int> specimenIndices = new List<int>();
                 for(int j = 0;j<aIncludedSpecimenIDs.Length;j++)
                 {
                     if (aIncludedSpecimenIDs[j] == uniqueSpecimenID)
-                        indices_per_unique_specimenID.Add(j);
+                        specimenIndices.Add(j);
                 }
-                uniqueSpecimenIndices.Add(indices_per_unique_specimenID.ToArray());
+                uniqueSpecimenIndices.Add(specimenIndices.ToArray());
             }
-            TestingSet = new CenterSpace.NMath.Stats.Subset[uniqueSpecimenIDs.Count()];
+            TestingSet = new Subset[uniqueSpecimenIDs.Length];
 
-            for (int i = 0; i < uniqueSpecimenIDs.Count(); i++)
+            for (int i = 0; i < uniqueSpecimenIDs.Length; i++)
             {
-                for (int j = 0; j < aIncludedSpecimenIDs.Count(); j++)
+                for (int j = 0; j < aIncludedSpecimenIDs.Length; j++)
                 {
-                    if (uniqueSpecimenIndices[i].Contains<int>(j))
+                    if (uniqueSpecimenIndices[i].Contains(j))
                     {
                         // Every distinct ID occurs at least once, so each slot is filled; rows are
                         // added in ascending order.
                         if (TestingSet[i] == null)
-                            TestingSet[i] = new CenterSpace.NMath.Stats.Subset(new int[] { j });
+                            TestingSet[i] = new Subset(new int[] { j });
                         else
                             TestingSet[i] = TestingSet[i].Append(j);
                     }

@@ -89,10 +89,10 @@ namespace ModelBuilder.Controls
                 {
                     if (!row.IsNewRow)  // Exclude NewRow row (only contain "*" in RowHeader column)  
                     {
-                        float lStpPowerValue = 0;
+                        float lCellValue = 0;
                         if (row.Cells[columnToCheck.Index].FormattedValue != null && row.Cells[columnToCheck.Index].FormattedValue.ToString().Trim().Length > 0)
                         {
-                            if (float.TryParse(row.Cells[columnToCheck.Index].FormattedValue.ToString(), out lStpPowerValue))
+                            if (float.TryParse(row.Cells[columnToCheck.Index].FormattedValue.ToString(), out lCellValue))
                             {
                                 lFound = true;
                                 break; // Found a non-empty cell, skip to next column  
@@ -420,9 +420,9 @@ namespace ModelBuilder.Controls
                             }
                             else if (lColNo > 2)
                             {
-                                float lStpPowerValue = 0;
-                                if (float.TryParse(clipboardValue[i][j], out lStpPowerValue))
-                                    lCell.Value = lStpPowerValue;
+                                float lCellValue = 0;
+                                if (float.TryParse(clipboardValue[i][j], out lCellValue))
+                                    lCell.Value = lCellValue;
                                 else
                                     lCell.Value = 0;
                             }
@@ -437,12 +437,12 @@ namespace ModelBuilder.Controls
                             }
                             else
                             {
-                                float lStpPowerValue = 0;
+                                float lCellValue = 0;
                                 // A percent sign is removed first, so "12.5%" is stored as 12.5;
                                 // values that cannot be parsed leave the cell unchanged.
                                 string lTemp = clipboardValue[i][j].Replace("%","");
-                                if (float.TryParse(lTemp, out lStpPowerValue))
-                                    lCell.Value = lStpPowerValue;
+                                if (float.TryParse(lTemp, out lCellValue))
+                                    lCell.Value = lCellValue;
 
                             }
                         }

@@ -707,15 +707,15 @@ namespace ModelBuilder.Data
             }
 
             //Take the rest of the file_model data and deserialize it
-            byte[] xmlBytes2 = new byte[fileData.Length - (offset + numberOfTrainingSetBytes + numberOfPluginDeterminationBytes)];
-            Array.Copy(fileData, (offset + numberOfTrainingSetBytes + numberOfPluginDeterminationBytes), xmlBytes2, 0, xmlBytes2.Length);
-            fileData = xmlBytes2;
+            byte[] modelXmlBytes = new byte[fileData.Length - (offset + numberOfTrainingSetBytes + numberOfPluginDeterminationBytes)];
+            Array.Copy(fileData, (offset + numberOfTrainingSetBytes + numberOfPluginDeterminationBytes), modelXmlBytes, 0, modelXmlBytes.Length);
+            fileData = modelXmlBytes;
 
-            System.IO.MemoryStream pluginBytes2 = new System.IO.MemoryStream(fileData);
-            lModelData = Deserialize(pluginBytes2);
+            System.IO.MemoryStream modelXmlStream = new System.IO.MemoryStream(fileData);
+            lModelData = Deserialize(modelXmlStream);
 
-            pluginBytes2.Flush();
-            pluginBytes2.Close();
+            modelXmlStream.Flush();
+            modelXmlStream.Close();
 
 
 

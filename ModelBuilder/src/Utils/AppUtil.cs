@@ -20,7 +20,7 @@ namespace ModelBuilder.Utils
             {
                 // CurrentDeployment throws unless network deployed, so other launches report
                 // 0.0.0.0.
-                return ApplicationDeployment.IsNetworkDeployed ? ApplicationDeployment.CurrentDeployment.CurrentVersion : new Version(0, 000, 000, 00000);
+                return ApplicationDeployment.IsNetworkDeployed ? ApplicationDeployment.CurrentDeployment.CurrentVersion : new Version(0, 0, 0, 0);
             }
         }
     }

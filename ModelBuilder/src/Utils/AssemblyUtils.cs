@@ -77,7 +77,7 @@ namespace ModelBuilder.Utils
         /// <summary>
         /// Runs the transform macro on one row's spectra and keeps its result in TransformResults.
         /// </summary>
-        public static bool ExceuteTransform(string dll, int firstWavelength, float[] absorbance, float[] first, float[] second)
+        public static bool ExecuteTransform(string dll, int firstWavelength, float[] absorbance, float[] first, float[] second)
         {
             try
             {

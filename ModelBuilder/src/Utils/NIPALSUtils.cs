@@ -244,14 +244,14 @@ namespace ModelBuilder.Utils {
                 // subset length, so subset indices must be distinct and in range.
                 DoubleMatrix newMatrix = new DoubleMatrix((int)(aSpecimenIDs.Length - cvSubsets[k].Length), (int)aSourceData.Cols);
                 DoubleVector newVector = new DoubleVector((int)(aReferenceValues.Length - cvSubsets[k].Length));
-                int index0 = 0;
+                int trainingRow = 0;
                 for (int row = 0; row < aSpecimenIDs.Length; row++) {
                     if (Array.IndexOf(cvSubsets[k].Indices, row) == -1) {
                         for (int col = 0; col < aSourceData.Cols; col++) {
-                            newMatrix[index0, col] = aSourceData[row, col];
+                            newMatrix[trainingRow, col] = aSourceData[row, col];
                         }
-                        newVector[index0] = aReferenceValues[row];
-                        index0++;
+                        newVector[trainingRow] = aReferenceValues[row];
+                        trainingRow++;
                     }
                 }
 

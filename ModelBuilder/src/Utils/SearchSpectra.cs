@@ -136,15 +136,12 @@ namespace ModelBuilder.Utils
                         // rows it stays 0.
                         currentSpectraMatrix[k] = new DoubleMatrix(spectraTemp.Count, currentSpectra.Length);
                         int h = 0;
-                        int j2 = 0;
                         for (h = 0; h < currentSpectraMatrix[k].Rows; h++)
                         {
-                            j2 = 0;
                             double[] current = (double[])spectraTemp[h];
                             for (int j = 0; j < currentSpectraMatrix[k].Cols; j++)
                             {
-                                currentSpectraMatrix[k][h, j] = current[j2];
-                                j2 += 1;
+                                currentSpectraMatrix[k][h, j] = current[j];
                             }
                         }
                         WindowHuntingUtils.NIPALSResults nipalsResultsIV = WindowHuntingUtils.ExecuteNIPALS(currentSpectraMatrix[k], classColumnsValues[k], 1, 1);
