@@ -42,8 +42,8 @@ namespace Tests
 
         private static NIPALSUtils.NIPALSResults[] Execute(DoubleMatrix aSpectra, DoubleVector aReferences, int[] aSpecimens, int aMinPCs, int aMaxPCs)
         {
-            NIPALSUtils.fixedNiplsSpectraMatrix = new DoubleMatrix[1];
-            NIPALSUtils.fixedNiplsReferenceValuesVector = new DoubleVector[1];
+            NIPALSUtils.fixedNipalsSpectraMatrix = new DoubleMatrix[1];
+            NIPALSUtils.fixedNipalsReferenceValuesVector = new DoubleVector[1];
             return NIPALSUtils.ExecuteNIPALS("Value", 0, aSpecimens, aSpecimens.Select(s => "#" + s).ToArray(), aSpectra, aReferences, aMinPCs, aMaxPCs);
         }
 

@@ -274,10 +274,10 @@ namespace ModelBuilder
                     // The point count comes from the shared fixed spectra matrix for this column, so
                     // ReferenceValues, PredictedValues and CVPredictedValues must hold at least that
                     // many entries or the write throws partway through the file.
-                    oFileWriter.Write((UInt16)NIPALSUtils.fixedNiplsSpectraMatrix[q].Rows);
+                    oFileWriter.Write((UInt16)NIPALSUtils.fixedNipalsSpectraMatrix[q].Rows);
 
                     // write three floats per row, reference, prediction, and cross validated prediction
-                    for (int i = 0; i < NIPALSUtils.fixedNiplsSpectraMatrix[q].Rows; i++)
+                    for (int i = 0; i < NIPALSUtils.fixedNipalsSpectraMatrix[q].Rows; i++)
                     {
                         oFileWriter.Write((float)results[q][PCs[q] - 1].ReferenceValues[i]);
                         oFileWriter.Write((float)results[q][PCs[q] - 1].PredictedValues[i]);
@@ -285,14 +285,14 @@ namespace ModelBuilder
                     }
 
                     //write final spectra matrix
-                    for (int i = 0; i < NIPALSUtils.fixedNiplsSpectraMatrix[q].Rows; i++)
+                    for (int i = 0; i < NIPALSUtils.fixedNipalsSpectraMatrix[q].Rows; i++)
                     {
                         // Each spectra row is written with as many floats as this column's wavelength
                         // count, so the matrix must have at least that many columns; the reader relies
                         // on the same count written above.
                         for (int k = 0; k < wavelengths.Count(); k++)
                         {
-                            oFileWriter.Write((float)NIPALSUtils.fixedNiplsSpectraMatrix[q][i, k]);
+                            oFileWriter.Write((float)NIPALSUtils.fixedNipalsSpectraMatrix[q][i, k]);
                         }
                     }
                 }

@@ -572,7 +572,7 @@ namespace ModelBuilder
 		
 		/// <summary>
 		/// Runs PLS (NIPALS) once per reference value column over the pixels of its spectra ranges.
-		/// Returns per-column results for components 1–12 and sets the nipls* fields used
+		/// Returns per-column results for components 1–12 and sets the nipals* fields used
 		/// elsewhere.
 		/// </summary>
 		private NIPALSUtils.NIPALSResults[][] BuildModel()
@@ -602,11 +602,11 @@ namespace ModelBuilder
             double Max = double.MinValue;
             double Min = double.MaxValue;
 
-            niplsRegressionCoefficients = new DoubleVector[currentModel.KnownValueColumns.Count];
-            niplsBCoefficients = new float[currentModel.KnownValueColumns.Count];
-            niplsReferenceValuesVector = new DoubleVector[currentModel.KnownValueColumns.Count];
-            niplsSpectraMatrix = new DoubleMatrix[currentModel.KnownValueColumns.Count];
-            niplsWavelengths = new ArrayList[currentModel.KnownValueColumns.Count];
+            nipalsRegressionCoefficients = new DoubleVector[currentModel.KnownValueColumns.Count];
+            nipalsBCoefficients = new float[currentModel.KnownValueColumns.Count];
+            nipalsReferenceValuesVector = new DoubleVector[currentModel.KnownValueColumns.Count];
+            nipalsSpectraMatrix = new DoubleMatrix[currentModel.KnownValueColumns.Count];
+            nipalsWavelengths = new ArrayList[currentModel.KnownValueColumns.Count];
             individualRMSEC = new float[currentModel.KnownValueColumns.Count][];
 
 			Invoke (
@@ -619,12 +619,12 @@ namespace ModelBuilder
 				)
 			);
             
-            NIPALSUtils.fixedNiplsSpectraMatrix = new DoubleMatrix[currentModel.KnownValueColumns.Count];
-            NIPALSUtils.fixedNiplsReferenceValuesVector = new DoubleVector[currentModel.KnownValueColumns.Count];
+            NIPALSUtils.fixedNipalsSpectraMatrix = new DoubleMatrix[currentModel.KnownValueColumns.Count];
+            NIPALSUtils.fixedNipalsReferenceValuesVector = new DoubleVector[currentModel.KnownValueColumns.Count];
             
             for (int i = 0; i < currentModel.KnownValueColumns.Count; i++)
             {
-                niplsWavelengths[i] = new ArrayList();
+                nipalsWavelengths[i] = new ArrayList();
                 List<float> data = new List<float>();
                 List<int> pixels = new List<int>();
 
@@ -638,8 +638,8 @@ namespace ModelBuilder
                     }
                 }
 
-                niplsSpectraData = new ArrayList();
-                niplsReferenceValuesData = new ArrayList();
+                nipalsSpectraData = new ArrayList();
+                nipalsReferenceValuesData = new ArrayList();
 
                 ArrayList trainingSetRows = new ArrayList();
                 ArrayList trainingSetNames = new ArrayList();
@@ -652,7 +652,7 @@ namespace ModelBuilder
                 foreach (float wavelength in data)
                 {
                     float val = (float)wavelength;
-                    niplsWavelengths[i].Add(val);
+                    nipalsWavelengths[i].Add(val);
                 }
 
                 for (int trainingSetRow = 0; trainingSetRow < currentModel.TrainingSetRows.Count(); trainingSetRow++)
@@ -676,8 +676,8 @@ namespace ModelBuilder
 		                    if (value > Max) Max = value;
 		                    if (value < Min) Min = value;
 		
-		                    niplsReferenceValuesData.Add(value);
-		                    niplsSpectraData.Add(spectra);
+		                    nipalsReferenceValuesData.Add(value);
+		                    nipalsSpectraData.Add(spectra);
 		                    trainingSetRows.Add(currentModel.TrainingSetRows[trainingSetRow].SpecimenNumber);
 		                    trainingSetNames.Add(currentModel.TrainingSetRows[trainingSetRow].Name);
 	                    }
@@ -686,16 +686,16 @@ namespace ModelBuilder
 
                 // Rows of the spectra matrix line up one-to-one with the reference values and
                 // specimen lists in the same order.
-                niplsReferenceValuesVector[i] = new DoubleVector((double[])niplsReferenceValuesData.ToArray(typeof(double)));
-                niplsSpectraMatrix[i] = new DoubleMatrix(niplsSpectraData.Count, pixels.Count);
+                nipalsReferenceValuesVector[i] = new DoubleVector((double[])nipalsReferenceValuesData.ToArray(typeof(double)));
+                nipalsSpectraMatrix[i] = new DoubleMatrix(nipalsSpectraData.Count, pixels.Count);
 
-                for (int j = 0; j < niplsSpectraMatrix[i].Rows; j++)
+                for (int j = 0; j < nipalsSpectraMatrix[i].Rows; j++)
                 {
-                    double[] spectra = (double[])niplsSpectraData[j];
+                    double[] spectra = (double[])nipalsSpectraData[j];
                     
-                    for (int k = 0; k < niplsSpectraMatrix[i].Cols; k++)
+                    for (int k = 0; k < nipalsSpectraMatrix[i].Cols; k++)
                     {
-                        niplsSpectraMatrix[i][j, k] = spectra[k];
+                        nipalsSpectraMatrix[i][j, k] = spectra[k];
                     }
                 }
                 
@@ -705,8 +705,8 @@ namespace ModelBuilder
 										                i, 
 										                (int[])trainingSetRows.ToArray(typeof(int)),
 										                (string[])trainingSetNames.ToArray(typeof(string)),
-										                niplsSpectraMatrix[i], 
-										                niplsReferenceValuesVector[i], 
+										                nipalsSpectraMatrix[i], 
+										                nipalsReferenceValuesVector[i], 
 										                1, 
 										                12
 										              );
@@ -715,11 +715,11 @@ namespace ModelBuilder
 
                 foreach (var res in tester[i])
                 {
-                    res.Wavelengths = new float[niplsWavelengths[i].Count];
+                    res.Wavelengths = new float[nipalsWavelengths[i].Count];
 
                     for (int g = 0; g < res.Wavelengths.Length; g++)
                     {
-                        res.Wavelengths[g] = (float)niplsWavelengths[i][g];
+                        res.Wavelengths[g] = (float)nipalsWavelengths[i][g];
                     }
                 }
 

@@ -30,13 +30,13 @@ namespace ModelBuilder
         private Color[] blaze2;
         private Color[] blaze3;
 
-        DoubleVector[] niplsReferenceValuesVector; //allows for simultaneous measurements of any number of characteristics
-        DoubleMatrix[] niplsSpectraMatrix;
-        ArrayList niplsSpectraData;
-        ArrayList niplsReferenceValuesData;
-        float[] niplsBCoefficients;
-        DoubleVector[] niplsRegressionCoefficients;
-        ArrayList[] niplsWavelengths;
+        DoubleVector[] nipalsReferenceValuesVector; //allows for simultaneous measurements of any number of characteristics
+        DoubleMatrix[] nipalsSpectraMatrix;
+        ArrayList nipalsSpectraData;
+        ArrayList nipalsReferenceValuesData;
+        float[] nipalsBCoefficients;
+        DoubleVector[] nipalsRegressionCoefficients;
+        ArrayList[] nipalsWavelengths;
         float[][] individualRMSEC;
         int CurrentOffset;
 

@@ -28,16 +28,16 @@ namespace ModelBuilder.Utils {
 
             // Both static arrays must already be allocated with more than aReferenceValue entries.
             // The filtered copies stay in slot aReferenceValue after the call returns.
-            fixedNiplsReferenceValuesVector[aReferenceValue] = new DoubleVector(toRemove.Count);
-            fixedNiplsSpectraMatrix[aReferenceValue] = new DoubleMatrix(toRemove.Count, aSourceData.Cols);
+            fixedNipalsReferenceValuesVector[aReferenceValue] = new DoubleVector(toRemove.Count);
+            fixedNipalsSpectraMatrix[aReferenceValue] = new DoubleMatrix(toRemove.Count, aSourceData.Cols);
 
             int[] holder = new int[toRemove.Count];
             string[] holderTitles = new string[toRemove.Count];
 
             for (int i = 0; i < toRemove.Count; i++) {
-                fixedNiplsReferenceValuesVector[aReferenceValue][i] = aReferenceValues[toRemove[i]];
+                fixedNipalsReferenceValuesVector[aReferenceValue][i] = aReferenceValues[toRemove[i]];
                 for (int b = 0; b < aSourceData.Cols; b++) {
-                    fixedNiplsSpectraMatrix[aReferenceValue][i, b] = aSourceData[toRemove[i], b];
+                    fixedNipalsSpectraMatrix[aReferenceValue][i, b] = aSourceData[toRemove[i], b];
                 }
                 holder[i] = aSpecimenIDs[toRemove[i]];
                 holderTitles[i] = aSpecimenTitles[toRemove[i]];
@@ -48,8 +48,8 @@ namespace ModelBuilder.Utils {
             aSpecimenIDs = holder;
             aSpecimenTitles = holderTitles;
 
-            aReferenceValues = fixedNiplsReferenceValuesVector[aReferenceValue];
-            aSourceData = fixedNiplsSpectraMatrix[aReferenceValue];
+            aReferenceValues = fixedNipalsReferenceValuesVector[aReferenceValue];
+            aSourceData = fixedNipalsSpectraMatrix[aReferenceValue];
 
             NIPALSResults[] results = new NIPALSResults[aMaxPCs - aMinPCs];
 
@@ -155,7 +155,7 @@ namespace ModelBuilder.Utils {
                         for (int b = 0; b < aSourceData.Cols; b++) {
                             sum += aSourceData[i, b] * algNipals.RegressionVector[b];
                         }
-                        sumOfErrors += ((double)(aReferenceValues[i]) - sum);
+                        sumOfErrors += (aReferenceValues[i] - sum);
                     }
                 }
                 catch (Exception) {
@@ -242,8 +242,8 @@ namespace ModelBuilder.Utils {
             for (int k = 0; k < cvSubsets.Length; k++) {
                 // The training set is every row not in the held-out subset. Its size is rows minus
                 // subset length, so subset indices must be distinct and in range.
-                DoubleMatrix newMatrix = new DoubleMatrix((int)(aSpecimenIDs.Length - cvSubsets[k].Length), (int)aSourceData.Cols);
-                DoubleVector newVector = new DoubleVector((int)(aReferenceValues.Length - cvSubsets[k].Length));
+                DoubleMatrix newMatrix = new DoubleMatrix(aSpecimenIDs.Length - cvSubsets[k].Length, aSourceData.Cols);
+                DoubleVector newVector = new DoubleVector(aReferenceValues.Length - cvSubsets[k].Length);
                 int trainingRow = 0;
                 for (int row = 0; row < aSpecimenIDs.Length; row++) {
                     if (Array.IndexOf(cvSubsets[k].Indices, row) == -1) {
@@ -364,7 +364,7 @@ namespace ModelBuilder.Utils {
         /// fitted.
         /// </summary>
         public static bool Cancel = false;
-        public static DoubleMatrix[] fixedNiplsSpectraMatrix;
-        public static DoubleVector[] fixedNiplsReferenceValuesVector;
+        public static DoubleMatrix[] fixedNipalsSpectraMatrix;
+        public static DoubleVector[] fixedNipalsReferenceValuesVector;
     }
 }
