@@ -40,15 +40,15 @@ namespace ModelBuilder {
                 // The row Tag holds the model row ID, which links the grid row back to its model
                 // row.
                 rows[index].Tag = currentRow.ID;
-                values[0] = currentRow.Exclude.ToString();
+                values[EXCLUDE_FROM_TRAINING] = currentRow.Exclude.ToString();
                 if (currentRow.Exclude == true) {
                     rows[index].DefaultCellStyle.ForeColor = Color.Gray;
                 }
                 else {
                     rows[index].DefaultCellStyle.ForeColor = Color.Black;
                 }
-                values[1] = currentRow.SpecimenNumber.ToString();
-                values[2] = currentRow.Name;
+                values[SPECIMEN_NO] = currentRow.SpecimenNumber.ToString();
+                values[SPECTRA_NAME] = currentRow.Name;
 
                 for (index2 = 3; index2 < values.Length; index2++) {
                     // A row without spectra shows "0" in every spectrum column, and a shorter row
