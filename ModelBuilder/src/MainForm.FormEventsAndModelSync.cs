@@ -10,7 +10,6 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Resources;
 using System.Xml.Serialization;
-//3rd Party
 //Model Builder
 using ModelBuilder.Utils;
 using ModelBuilder.Data;
